@@ -43,7 +43,6 @@ namespace Quaretix.InShop.DataExchange
                 ReadObjectInfo(_document);
         }
 
-        public delegate void ReadIdentities(int counter);
 
         public event ReadIdentities OnReadIdentities = null;
 

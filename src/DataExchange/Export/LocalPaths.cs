@@ -41,10 +41,10 @@ namespace Quaretix.InShop.DataExchange
                 }catch(Exception e) { }
             };
 
-      CommonAppData = appData.Substring(0, appData.LastIndexOf('\\'));
+      CommonAppData = appData.Substring(0, appData.LastIndexOf(Path.DirectorySeparatorChar));
 
       string localUserData = Application.LocalUserAppDataPath;
-      LocalUserData = localUserData.Substring(0, localUserData.LastIndexOf('\\'));
+      LocalUserData = localUserData.Substring(0, localUserData.LastIndexOf(Path.DirectorySeparatorChar));
 
       if (!multiUser) {
         LogDir = System.IO.Path.Combine(CommonAppData, "Logs");

@@ -163,7 +163,7 @@ namespace Quaretix.InShop.DataExchange
                 else
                 {
                     SqlParameter[] ps = new SqlParameter[] { new SqlParameter("@ClientID", s) };
-                    using (SqlDataReader rdr = _BusinessCore.DBEngineMod.ExecuteReader(System.Data.CommandType.StoredProcedure, "sp_prepare_changeobjects_client_ex", ps))
+                    using (IDataReader rdr = _BusinessCore.DBEngineMod.ExecuteReader(System.Data.CommandType.StoredProcedure, "sp_prepare_changeobjects_client_ex", ps))
                     {
                         rdr.Read();
                         _LastModifiedDate = rdr.GetDateTime(0);
@@ -177,7 +177,7 @@ namespace Quaretix.InShop.DataExchange
         {
             DateTime r = DateTime.MinValue;
             string query = "Select top 1 datDateTime, datExportedTo from EXCH_Exchange where strExchangeID=@strExchangeID";
-            using (SqlDataReader rdr = _BusinessCore.DBEngineMod.ExecuteReader(CommandType.Text, query, new SqlParameter[] { new SqlParameter("@strExchangeID", ExchangeID) }))
+            using (IDataReader rdr = _BusinessCore.DBEngineMod.ExecuteReader(CommandType.Text, query, new SqlParameter[] { new SqlParameter("@strExchangeID", ExchangeID) }))
             {
                 if (rdr.Read())
                 {

@@ -1,0 +1,163 @@
+// STAND-IN for the shop's SQL Server database behind BusinessCore.DBEngineMod (no SQL Server can be had here).
+// Its tables are held in memory, in a DataSet. It runs what this library sends: the stored procedures by their name and
+// parameters, and the plain statements by their form; anything else is refused as SQL Server refuses an unknown object.
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+
+namespace Quaretix.InShop.BusinessLayer
+{
+    public class DBEngine : IDisposable
+    {
+        private readonly DataSet _Data = new DataSet("InShop");
+
+        /// <summary>
+        /// The tables of the database.
+        /// </summary>
+        public DataSet Data { get { return _Data; } }
+
+        public int ExecuteNonQuery(CommandType commandType, string commandText, params SqlParameter[] parameters)
+        {
+            lock (_Data)
+            {
+                if (commandType == CommandType.StoredProcedure)
+                    return RunProcedure(commandText, ToDictionary(parameters)).Item1;
+                return RunStatement(commandText, ToDictionary(parameters)).Item1;
+            }
+        }
+
+        /// <summary>
+        /// A statement sent with the name the caller gives it (for its logs).
+        /// </summary>
+        public int ExecuteNonQuery(string name, CommandType commandType, string commandText)
+        {
+            return ExecuteNonQuery(commandType, commandText);
+        }
+
+        public Task<int> ExecuteNonQueryAsync(CommandType commandType, string commandText, params SqlParameter[] parameters)
+        {
+            return Task.FromResult(ExecuteNonQuery(commandType, commandText, parameters));
+        }
+
+        public DataSet ExecuteDataset(CommandType commandType, string commandText, params SqlParameter[] parameters)
+        {
+            DataSet result = new DataSet();
+            result.Tables.Add(Query(commandType, commandText, parameters));
+            return result;
+        }
+
+        public IDataReader ExecuteReader(CommandType commandType, string commandText, params SqlParameter[] parameters)
+        {
+            return Query(commandType, commandText, parameters).CreateDataReader();
+        }
+
+        private DataTable Query(CommandType commandType, string commandText, SqlParameter[] parameters)
+        {
+            lock (_Data)
+            {
+                DataTable table = commandType == CommandType.StoredProcedure
+                    ? RunProcedure(commandText, ToDictionary(parameters)).Item2
+                    : RunStatement(commandText, ToDictionary(parameters)).Item2;
+                return table == null ? new DataTable() : table.Copy();
+            }
+        }
+
+        public void Dispose()
+        {
+        }
+
+        private static Dictionary<string, object> ToDictionary(SqlParameter[] parameters)
+        {
+            Dictionary<string, object> result = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+            if (parameters != null)
+                foreach (SqlParameter p in parameters)
+                    if (p != null)
+                        result[p.ParameterName.TrimStart('@')] = p.Value ?? DBNull.Value;
+            return result;
+        }
+
+        private DataTable GetTable(string name)
+        {
+            if (!_Data.Tables.Contains(name))
+                throw new DataException("Invalid object name '" + name + "'.");
+            return _Data.Tables[name];
+        }
+
+        #region statements
+
+        static readonly Regex SelectAll = new Regex(@"^\s*SELECT\s+\*\s+FROM\s+\[((?:[^\]]|\]\])+)\]\s*$", RegexOptions.IgnoreCase);
+        static readonly Regex DropTable = new Regex(@"^\s*DROP\s+TABLE\s+\[((?:[^\]]|\]\])+)\]\s*$", RegexOptions.IgnoreCase);
+
+        private Tuple<int, DataTable> RunStatement(string text, Dictionary<string, object> args)
+        {
+            Match m = SelectAll.Match(text);
+            if (m.Success)
+                return Tuple.Create(-1, GetTable(m.Groups[1].Value.Replace("]]", "]")));
+            m = DropTable.Match(text);
+            if (m.Success)
+            {
+                _Data.Tables.Remove(GetTable(m.Groups[1].Value.Replace("]]", "]")));
+                return Tuple.Create(-1, (DataTable)null);
+            }
+            throw new NotSupportedException("Statement not supported by the stand-in database: " + text);
+        }
+
+        #endregion
+
+        #region stored procedures
+
+        private Tuple<int, DataTable> RunProcedure(string name, Dictionary<string, object> args)
+        {
+            switch (name)
+            {
+                case "sp_create_import_table":
+                    return Tuple.Create(CreateImportTable("tab_import_errors_" + args["name"]), (DataTable)null);
+                case "sp_create_import_table_client":
+                    return Tuple.Create(CreateImportTable("tab_import_errors"), (DataTable)null);
+                case "sp_create_import_table_client_ex":
+                    return Tuple.Create(CreateImportTable("tab_import_errors_" + args["ClientID"]), (DataTable)null);
+                case "sp_insert_import_error":
+                    return Tuple.Create(InsertImportError("tab_import_errors_" + args["ExchangeID"], args), (DataTable)null);
+                case "sp_insert_import_error_client":
+                    return Tuple.Create(InsertImportError("tab_import_errors", args), (DataTable)null);
+                case "sp_insert_import_error_client_ex":
+                    return Tuple.Create(InsertImportError("tab_import_errors_" + args["ClientID"], args), (DataTable)null);
+            }
+            throw new DataException("Could not find stored procedure '" + name + "'.");
+        }
+
+        static readonly string[] ImportErrorColumns = { "strExternalID", "intISObjectType", "importstate", "strError", "strErrorDescription", "strAction", "ProtocolIdentity" };
+
+        /// <summary>
+        /// Creates the import error table anew.
+        /// </summary>
+        private int CreateImportTable(string tableName)
+        {
+            if (_Data.Tables.Contains(tableName))
+                _Data.Tables.Remove(tableName);
+            DataTable table = _Data.Tables.Add(tableName);
+            DataColumn id = table.Columns.Add("intID", typeof(int));
+            id.AutoIncrement = true;
+            id.AutoIncrementSeed = 1;
+            foreach (string column in ImportErrorColumns)
+                table.Columns.Add(column, column.StartsWith("int") || column == "importstate" ? typeof(int) : typeof(string));
+            return -1;
+        }
+
+        private int InsertImportError(string tableName, Dictionary<string, object> args)
+        {
+            DataTable table = GetTable(tableName);
+            DataRow row = table.NewRow();
+            foreach (string column in ImportErrorColumns)
+                row[column] = args.ContainsKey(column) ? args[column] : DBNull.Value;
+            table.Rows.Add(row);
+            return 1;
+        }
+
+        #endregion
+    }
+}
