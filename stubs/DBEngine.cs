@@ -13,7 +13,76 @@ namespace Quaretix.InShop.BusinessLayer
 {
     public class DBEngine : IDisposable
     {
-        private readonly DataSet _Data = new DataSet("InShop");
+        private readonly DataSet _Data;
+        private bool _Disposed;
+
+        /// <summary>
+        /// A new, empty database with the tables of the saved business objects (ISObject, one column per property,
+        /// added by EnsureObjectColumns) and of their changes (ChangeObject).
+        /// </summary>
+        public DBEngine()
+        {
+            _Data = new DataSet("InShop");
+            DataTable objects = _Data.Tables.Add("ISObject");
+            DataColumn id = objects.Columns.Add("intIDISObject", typeof(int));
+            id.AutoIncrement = true;
+            id.AutoIncrementSeed = 1;
+            objects.PrimaryKey = new[] { id };
+            objects.Columns.Add("intIDISObjectType", typeof(int));
+            objects.Columns.Add("strUniqueID", typeof(string));
+            objects.Columns.Add("intVersionID", typeof(int));
+            objects.Columns.Add("bitIsDeleted", typeof(bool));
+            objects.Columns.Add("datCreatedOn", typeof(DateTime));
+            objects.Columns.Add("datChangedOn", typeof(DateTime));
+            objects.Columns.Add("intProtectionLevel", typeof(int));
+            objects.Columns.Add("bitBuiltIn", typeof(bool));
+            objects.Columns.Add("bitIsDraft", typeof(bool));
+            objects.Columns.Add("intIDOriginal", typeof(int));
+            objects.Columns.Add("datServerUpdating", typeof(DateTime));
+            objects.Columns.Add("strTextID", typeof(string));
+            DataTable changes = _Data.Tables.Add("ChangeObject");
+            DataColumn changeID = changes.Columns.Add("intIDChangeObject", typeof(int));
+            changeID.AutoIncrement = true;
+            changeID.AutoIncrementSeed = 1;
+            changes.Columns.Add("intIDISObject", typeof(int));
+            changes.Columns.Add("intIDISObjectType", typeof(int));
+            changes.Columns.Add("strUniqueID", typeof(string));
+            changes.Columns.Add("intAction", typeof(int));
+            changes.Columns.Add("datChanged", typeof(DateTime));
+            changes.Columns.Add("strClientID", typeof(string));
+        }
+
+        private DBEngine(DataSet data)
+        {
+            _Data = data;
+        }
+
+        /// <summary>
+        /// A new connection to the same database.
+        /// </summary>
+        public DBEngine OpenConnection()
+        {
+            return new DBEngine(_Data);
+        }
+
+        /// <summary>
+        /// Held while the tables are read or written.
+        /// </summary>
+        public object SyncRoot { get { return _Data; } }
+
+        /// <summary>
+        /// Adds a text column to the ISObject table for each property that has none.
+        /// </summary>
+        public void EnsureObjectColumns(IEnumerable<string> propertyNames)
+        {
+            lock (_Data)
+            {
+                DataTable objects = _Data.Tables["ISObject"];
+                foreach (string name in propertyNames)
+                    if (!objects.Columns.Contains(name))
+                        objects.Columns.Add(name, typeof(string));
+            }
+        }
 
         /// <summary>
         /// The tables of the database.
@@ -22,6 +91,8 @@ namespace Quaretix.InShop.BusinessLayer
 
         public int ExecuteNonQuery(CommandType commandType, string commandText, params SqlParameter[] parameters)
         {
+            if (_Disposed)
+                throw new ObjectDisposedException("DBEngine");
             lock (_Data)
             {
                 if (commandType == CommandType.StoredProcedure)
@@ -57,6 +128,8 @@ namespace Quaretix.InShop.BusinessLayer
 
         private DataTable Query(CommandType commandType, string commandText, SqlParameter[] parameters)
         {
+            if (_Disposed)
+                throw new ObjectDisposedException("DBEngine");
             lock (_Data)
             {
                 DataTable table = commandType == CommandType.StoredProcedure
@@ -66,8 +139,12 @@ namespace Quaretix.InShop.BusinessLayer
             }
         }
 
+        /// <summary>
+        /// Closes this connection; the database stays.
+        /// </summary>
         public void Dispose()
         {
+            _Disposed = true;
         }
 
         private static Dictionary<string, object> ToDictionary(SqlParameter[] parameters)

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
+using System.Linq;
 using System.Threading.Tasks;
 using Quaretix.InShop.BusinessLayer.BusinessConfig;
 using Quaretix.InShop.BusinessLayer.DataExchangeConfig;
@@ -24,11 +26,22 @@ namespace Quaretix.InShop.BusinessLayer
         }
 
         /// <summary>
-        /// A saved object whose change is to be written to the change objects of the database.
+        /// A saved change of an object, written to the ChangeObject table of the database by WriteChangeObjects.
         /// </summary>
         public class ChangeObjectInfo
         {
+            public int IDISObject { get; set; }
+            public int IDISObjectType { get; set; }
+            public string UniqueID { get; set; }
+            public EnumSaveState Action { get; set; }
+            public DateTime Date { get; set; }
         }
+
+        private readonly List<string> _Tracer = new List<string>();
+        private readonly Dictionary<string, BaseBusinessObject> _Container = new Dictionary<string, BaseBusinessObject>();
+        private readonly HashSet<string> _ManufacturerCache = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        private readonly List<BasicCollection> _CollectionStore = new List<BasicCollection>();
+        private bool _IsImport;
 
         public BusinessCore(DBEngine db, CoreConfig config)
         {
@@ -36,6 +49,10 @@ namespace Quaretix.InShop.BusinessLayer
             Config = config;
             Cache = new CacheManager("Cache", "Cache");
             UserSession = new UserSession();
+            ChangeObjects = new List<ChangeObjectInfo>();
+            MasterExchangeModes = new List<EnumMasterMode>();
+            if (config != null)
+                db.EnsureObjectColumns(config.PropertyNames);
         }
 
         public DBEngine DBEngineMod { get; private set; }
@@ -43,6 +60,8 @@ namespace Quaretix.InShop.BusinessLayer
         public UserSession UserSession { get; private set; }
         public CacheManager Cache { get; set; }
         public CoreLogger Logger { get; set; }
+
+        internal DataTable ObjectTable { get { return DBEngineMod.Data.Tables["ISObject"]; } }
 
         public bool ServerMode { get; set; }
         public bool UseClientIDForImportTables { get; set; }
@@ -56,14 +75,38 @@ namespace Quaretix.InShop.BusinessLayer
         public string ExchangeEncryptionKey { get; set; }
         public bool ImportFromES { get; set; }
         public bool CanUseManufacturerCache { get; set; }
-        public bool IsImport { get; set; }
+
+        /// <summary>
+        /// An import runs on the core; DateImportStart is when it started.
+        /// </summary>
+        public bool IsImport
+        {
+            get { return _IsImport; }
+            set
+            {
+                if (value && !_IsImport)
+                    DateImportStart = DateTime.Now;
+                _IsImport = value;
+            }
+        }
+
         public bool IsAllImportMode { get; set; }
         public bool ExchangeAllMode { get; set; }
         public bool ISObjectCachingEnabled { get; set; }
         public Type[] CacheableISObjects { get; set; }
         public bool IsAsyncAction { get; set; }
-        public DateTime DateImportStart { get; set; }
+        public DateTime DateImportStart { get; private set; }
         public List<ChangeObjectInfo> ChangeObjects { get; set; }
+
+        /// <summary>
+        /// The master modes this shop runs its exchanges in.
+        /// </summary>
+        public List<EnumMasterMode> MasterExchangeModes { get; private set; }
+
+        public bool IsMasterExchangeMode(EnumMasterMode mode)
+        {
+            return MasterExchangeModes.Contains(mode);
+        }
 
         public bool XmlFeedMode { get; set; }
         public bool NoWatermarking { get; set; }
@@ -76,25 +119,203 @@ namespace Quaretix.InShop.BusinessLayer
         public static bool IsXmlExportCancelling() { throw new NotImplementedException(); }
         public static void SetXmlExportCancelled() { throw new NotImplementedException(); }
 
-        public int ContainerGetCount { get { throw new NotImplementedException(); } }
-        public int ContainerHitCount { get { throw new NotImplementedException(); } }
-        public void ResetContainerCounter() { throw new NotImplementedException(); }
-        public void ClearContainer() { throw new NotImplementedException(); }
-        public void ClearManufacturerCache() { throw new NotImplementedException(); }
-        public void ClearCollectionStore() { throw new NotImplementedException(); }
+        #region objects
+
+        internal ObjectTypeDef GetTypeDef(Type objectClass)
+        {
+            ObjectTypeDef def = Config.GetObjectType(objectClass);
+            if (def == null)
+                throw new ArgumentException("No object type of class " + objectClass.Name);
+            return def;
+        }
+
+        private BaseBusinessObject NewObject(ObjectTypeDef def, DataRow row)
+        {
+            BaseBusinessObject result = (BaseBusinessObject)Activator.CreateInstance(def.ObjectClass, true);
+            result.Init(this, def, row);
+            return result;
+        }
+
+        /// <summary>
+        /// A fresh object of the saved row with the ID.
+        /// </summary>
+        internal BaseBusinessObject LoadObject(int id)
+        {
+            lock (DBEngineMod.SyncRoot)
+            {
+                DataRow row = ObjectTable.Rows.Find(id);
+                return row == null ? null : NewObject(Config.GetObjectType((int)row["intIDISObjectType"]), row);
+            }
+        }
+
+        /// <summary>
+        /// The saved objects of the type that match the condition on their rows.
+        /// </summary>
+        internal List<BaseBusinessObject> FindObjects(ObjectTypeDef def, Func<DataRow, bool> condition)
+        {
+            lock (DBEngineMod.SyncRoot)
+            {
+                return ObjectTable.Rows.Cast<DataRow>()
+                    .Where(r => (int)r["intIDISObjectType"] == def.ID && !(bool)r["bitIsDeleted"] && condition(r))
+                    .Select(r => NewObject(def, r)).ToList();
+            }
+        }
+
+        private BaseBusinessObject FindByUniqueID(ObjectTypeDef def, string uniqueID)
+        {
+            return FindObjects(def, r => string.Equals((string)r["strUniqueID"], uniqueID, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+        }
+
+        public ISObjectType GetISObjectType(int id)
+        {
+            ObjectTypeDef def = Config.GetObjectType(id);
+            return def == null ? null : new ISObjectType(def);
+        }
+
+        /// <summary>
+        /// The saved object of the type with the external ID, else a new one with it.
+        /// </summary>
+        public ISObjectBase GetISObjectByExternalID(ISObjectType type, string externalID)
+        {
+            return (ISObjectBase)FindByUniqueID(type.Def, externalID) ?? CreateISObjectByExternalID(type, externalID);
+        }
+
+        public Task<ISObjectBase> GetISObjectByExternalIDAsync(ISObjectType type, string externalID)
+        {
+            return Task.FromResult(GetISObjectByExternalID(type, externalID));
+        }
+
+        /// <summary>
+        /// The saved object of the class with the external ID; where there is none, null or EdbItmNotExists.
+        /// With IS object caching on, objects of the cacheable classes come from the container.
+        /// </summary>
+        public BaseBusinessObject GetISObjectByExternalID(Type type, string externalID, bool throwIfMissing)
+        {
+            bool cacheable = ISObjectCachingEnabled && CacheableISObjects != null && CacheableISObjects.Contains(type);
+            string key = type.Name + "|" + (externalID ?? string.Empty).ToLowerInvariant();
+            BaseBusinessObject result;
+            if (cacheable)
+            {
+                ContainerGetCount++;
+                if (_Container.TryGetValue(key, out result))
+                {
+                    ContainerHitCount++;
+                    return result;
+                }
+            }
+            result = FindByUniqueID(GetTypeDef(type), externalID);
+            if (result == null && throwIfMissing)
+                throw new Exceptions.EdbItmNotExists(type.Name + " " + externalID + " does not exist.");
+            if (cacheable && result != null)
+                _Container[key] = result;
+            return result;
+        }
+
+        public ISObjectBase CreateISObjectByExternalID(ISObjectType type, string externalID)
+        {
+            ISObjectBase result = (ISObjectBase)NewObject(type.Def, null);
+            result._UniqueID = externalID;
+            return result;
+        }
+
+        public int ContainerGetCount { get; private set; }
+        public int ContainerHitCount { get; private set; }
+
+        public void ResetContainerCounter()
+        {
+            ContainerGetCount = 0;
+            ContainerHitCount = 0;
+        }
+
+        public void ClearContainer()
+        {
+            _Container.Clear();
+        }
+
+        /// <summary>
+        /// True where a saved object of the type has the unique ID. With CanUseManufacturerCache, the manufacturers
+        /// found are kept until ClearManufacturerCache.
+        /// </summary>
+        internal bool ReferenceExists(string typeName, string uniqueID)
+        {
+            bool manufacturer = CanUseManufacturerCache && typeName == "Manufacturer";
+            if (manufacturer && _ManufacturerCache.Contains(uniqueID))
+                return true;
+            bool exists = FindByUniqueID(Config.GetObjectType(typeName), uniqueID) != null;
+            if (exists && manufacturer)
+                _ManufacturerCache.Add(uniqueID);
+            return exists;
+        }
+
+        public void ClearManufacturerCache()
+        {
+            _ManufacturerCache.Clear();
+        }
+
+        #endregion
+
+        #region collections
+
+        private BasicCollection Store(BasicCollection collection)
+        {
+            _CollectionStore.Add(collection);
+            return collection;
+        }
+
+        public BasicCollection GetCollectionByISObjectType(int id)
+        {
+            return Store(new BasicCollection(this, Config.GetObjectType(id).Name));
+        }
+
+        /// <summary>
+        /// The objects that a bind config binds to: all saved objects of the type its exchange name maps to.
+        /// </summary>
+        public BasicCollection GetBindCollection(ExchConfig config)
+        {
+            ExchangeDef exchange = Config.GetExchange(config.RootItem.Property);
+            if (exchange == null)
+                throw new Misc.Exceptions.EISObjectTypeNotExists(config.RootItem.Property);
+            return GetCollectionByISObjectType(exchange.ObjectTypeID);
+        }
+
+        public Task<BasicCollection> GetBindCollectionAsync(ExchConfig config)
+        {
+            return Task.FromResult(GetBindCollection(config));
+        }
+
+        /// <summary>
+        /// The saved objects of the type for a bind export, filtered by the default props.
+        /// </summary>
+        public BasicCollection GetBindCollectionWithAllISObjects(ExchConfig config, int idISObjectType, IEnumerable<IConstraintWithValue> props)
+        {
+            BasicCollection result = GetCollectionByISObjectType(idISObjectType);
+            if (props != null)
+                foreach (IConstraintWithValue prop in props)
+                {
+                    FilterValue value = ((FilterBindOperator)result.DynamicSql.FilterRoot).AddFilterValue(Config.GetConstraint(prop.Constraint));
+                    value.CompareOperator = prop.Operator;
+                    value.Value = prop.ConstraintValue;
+                }
+            return result;
+        }
+
+        public Task<BasicCollection> GetBindCollectionWithAllISObjectsAsync(ExchConfig config, int idISObjectType, IEnumerable<IConstraintWithValue> props)
+        {
+            return Task.FromResult(GetBindCollectionWithAllISObjects(config, idISObjectType, props));
+        }
+
+        /// <summary>
+        /// Lets go of the collections the core made.
+        /// </summary>
+        public void ClearCollectionStore()
+        {
+            _CollectionStore.Clear();
+        }
+
         public void ClearColumnMappingTable() { throw new NotImplementedException(); }
 
-        public ISObjectType GetISObjectType(int id) { throw new NotImplementedException(); }
-        public BasicCollection GetCollectionByISObjectType(int id) { throw new NotImplementedException(); }
-        public BasicCollection GetBindCollection(ExchConfig config) { throw new NotImplementedException(); }
-        public Task<BasicCollection> GetBindCollectionAsync(ExchConfig config) { throw new NotImplementedException(); }
-        public BasicCollection GetBindCollectionWithAllISObjects(ExchConfig config, int idISObjectType, IEnumerable<IConstraintWithValue> props) { throw new NotImplementedException(); }
-        public Task<BasicCollection> GetBindCollectionWithAllISObjectsAsync(ExchConfig config, int idISObjectType, IEnumerable<IConstraintWithValue> props) { throw new NotImplementedException(); }
+        #endregion
 
-        public ISObjectBase GetISObjectByExternalID(ISObjectType type, string externalID) { throw new NotImplementedException(); }
-        public Task<ISObjectBase> GetISObjectByExternalIDAsync(ISObjectType type, string externalID) { throw new NotImplementedException(); }
-        public BaseBusinessObject GetISObjectByExternalID(Type type, string externalID, bool throwIfMissing) { throw new NotImplementedException(); }
-        public ISObjectBase CreateISObjectByExternalID(ISObjectType type, string externalID) { throw new NotImplementedException(); }
         public Storeroom GetMainStoreroom() { throw new NotImplementedException(); }
         public Storeroom GetStoreroom(string uniqueID) { throw new NotImplementedException(); }
         public Product GetDraftProduct(string catalogueNumber) { throw new NotImplementedException(); }
@@ -103,19 +324,100 @@ namespace Quaretix.InShop.BusinessLayer
         public Account GetAccount(string username) { throw new NotImplementedException(); }
         public Country GetCountry(string code) { throw new NotImplementedException(); }
         public Level GetLevelRoot() { throw new NotImplementedException(); }
-        public bool IsMasterExchangeMode(EnumMasterMode mode) { throw new NotImplementedException(); }
 
-        public void WriteChangeObjects() { throw new NotImplementedException(); }
-        public Task WriteChangeObjectsAsync() { throw new NotImplementedException(); }
-        public static Task WriteChangeObjectsAsync(BusinessCore core, List<ChangeObjectInfo> changeObjects) { throw new NotImplementedException(); }
-        public BusinessCore Clone() { throw new NotImplementedException(); }
+        #region change objects
+
+        internal void AddChangeObject(BaseBusinessObject o, EnumSaveState action)
+        {
+            lock (ChangeObjects)
+                ChangeObjects.Add(new ChangeObjectInfo { IDISObject = o.ID, IDISObjectType = o.TypeDef.ID, UniqueID = o._UniqueID, Action = action, Date = o.ChangedOn });
+        }
+
+        /// <summary>
+        /// Writes the change objects of the core to the database.
+        /// </summary>
+        public void WriteChangeObjects()
+        {
+            List<ChangeObjectInfo> changes;
+            lock (ChangeObjects)
+            {
+                changes = new List<ChangeObjectInfo>(ChangeObjects);
+                ChangeObjects.Clear();
+            }
+            WriteChangeObjects(this, changes);
+        }
+
+        public Task WriteChangeObjectsAsync()
+        {
+            WriteChangeObjects();
+            return Task.FromResult(0);
+        }
+
+        public static Task WriteChangeObjectsAsync(BusinessCore core, List<ChangeObjectInfo> changeObjects)
+        {
+            return Task.Run(() => WriteChangeObjects(core, changeObjects));
+        }
+
+        private static void WriteChangeObjects(BusinessCore core, List<ChangeObjectInfo> changes)
+        {
+            lock (core.DBEngineMod.SyncRoot)
+            {
+                DataTable table = core.DBEngineMod.Data.Tables["ChangeObject"];
+                foreach (ChangeObjectInfo change in changes)
+                    table.Rows.Add(null, change.IDISObject, change.IDISObjectType, change.UniqueID, (int)change.Action, change.Date, core.ClientID);
+            }
+        }
+
+        #endregion
+
+        /// <summary>
+        /// A core of the same settings on a new connection to the same database.
+        /// </summary>
+        public BusinessCore Clone()
+        {
+            BusinessCore result = new BusinessCore(DBEngineMod.OpenConnection(), Config);
+            result.ServerMode = ServerMode;
+            result.UseClientIDForImportTables = UseClientIDForImportTables;
+            result.ClientID = ClientID;
+            result.ExchangeID = ExchangeID;
+            result.Logger = Logger;
+            return result;
+        }
 
         public bool readSVRGarbageBool(string name, bool defaultValue) { throw new NotImplementedException(); }
         public void writeSVRGarbage(string name, object value) { throw new NotImplementedException(); }
 
-        public void WriteTracer(string place, string actionName, string id) { throw new NotImplementedException(); }
-        public void FinishTracer() { throw new NotImplementedException(); }
-        public void FlushTracer() { throw new NotImplementedException(); }
+        #region tracer
+
+        /// <summary>
+        /// Notes where an action is: the note stays until FinishTracer, and FlushTracer logs the notes left
+        /// (the places where an action did not finish).
+        /// </summary>
+        public void WriteTracer(string place, string actionName, string id)
+        {
+            lock (_Tracer)
+                _Tracer.Add(string.Format("{0:yyyy-MM-dd HH:mm:ss} {1} {2} {3}", DateTime.Now, place, actionName, id));
+        }
+
+        public void FinishTracer()
+        {
+            lock (_Tracer)
+                if (_Tracer.Count > 0)
+                    _Tracer.RemoveAt(_Tracer.Count - 1);
+        }
+
+        public void FlushTracer()
+        {
+            lock (_Tracer)
+            {
+                if (Logger != null)
+                    foreach (string line in _Tracer)
+                        Logger.Write("Tracer: unfinished " + line);
+                _Tracer.Clear();
+            }
+        }
+
+        #endregion
     }
 
     public class UserSession
@@ -134,12 +436,40 @@ namespace Quaretix.InShop.BusinessLayer
         public string TextID { get; set; }
     }
 
+    /// <summary>
+    /// The log of the business core: lines to a text writer.
+    /// </summary>
     public class CoreLogger
     {
-        public void Write(string line) { throw new NotImplementedException(); }
-        public Task WriteAsync(string line) { throw new NotImplementedException(); }
-        public void LogError(string line, Exception e) { throw new NotImplementedException(); }
-        public Task LogErrorAsync(string line, Exception e) { throw new NotImplementedException(); }
+        private readonly System.IO.TextWriter _Writer;
+
+        public CoreLogger(System.IO.TextWriter writer)
+        {
+            _Writer = writer;
+        }
+
+        public void Write(string line)
+        {
+            lock (_Writer)
+                _Writer.WriteLine(line);
+        }
+
+        public Task WriteAsync(string line)
+        {
+            Write(line);
+            return Task.FromResult(0);
+        }
+
+        public void LogError(string line, Exception e)
+        {
+            Write(line + Misc.General.StaticFunctions.ExceptionsToString(e, true, true, false));
+        }
+
+        public Task LogErrorAsync(string line, Exception e)
+        {
+            LogError(line, e);
+            return Task.FromResult(0);
+        }
     }
 
     public class PriceModule

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Xml;
 using Quaretix.InShop.BusinessLayer.DataExchangeConfig;
+using Quaretix.InShop.Misc.General;
 
 namespace Quaretix.InShop.BusinessLayer
 {
@@ -48,29 +51,363 @@ namespace Quaretix.InShop.BusinessLayer
     /// </summary>
     public class ISObjectType
     {
-        public int PrimaryKey { get; set; }
-        public int IDISObjectType { get { return PrimaryKey; } }
-        public string Name { get; set; }
+        internal ISObjectType(ObjectTypeDef def)
+        {
+            Def = def;
+        }
+
+        internal ObjectTypeDef Def { get; private set; }
+        public int PrimaryKey { get { return Def.ID; } }
+        public int IDISObjectType { get { return Def.ID; } }
+        public string Name { get { return Def.Name; } }
     }
 
+    /// <summary>
+    /// A business object: the values of its type's properties and its saved state. It is loaded from a row of the
+    /// ISObject table of the database, and reaches it again only through Save.
+    /// </summary>
     public class BaseBusinessObject
     {
-        public bool IsInserted { get { throw new NotImplementedException(); } }
-        public int PrimaryKey { get { throw new NotImplementedException(); } }
-        public void PrepareForUpdate() { throw new NotImplementedException(); }
-        public virtual void Save() { throw new NotImplementedException(); }
-        public virtual Task SaveAsync() { throw new NotImplementedException(); }
-        public void SignedAsDeleted() { throw new NotImplementedException(); }
-        public EnumSaveState GetTotalSaveState() { throw new NotImplementedException(); }
-        public void PrefillValues() { throw new NotImplementedException(); }
-        public bool ClearCollections(ExchConfigItem item) { throw new NotImplementedException(); }
-        public void LoadFromXml(XmlElement element, ExchConfigItem item) { throw new NotImplementedException(); }
-        public Task LoadFromXmlAsync(XmlElement element, ExchConfigItem item) { throw new NotImplementedException(); }
-        public void ToXml(XmlElement element, ExchConfigItem item, int level) { throw new NotImplementedException(); }
-        public PictureInfo[] GetPictureInfos(EnumPictureInfoSource? source = null) { throw new NotImplementedException(); }
-        public void ReUpdateFilePaths(string directory) { throw new NotImplementedException(); }
+        internal BusinessCore Core;
+        internal ObjectTypeDef TypeDef;
+        internal int ID;
+        internal string _UniqueID;
+        internal int VersionID;
+        internal DateTime CreatedOn;
+        internal DateTime ChangedOn;
+        internal ISObject.EnumProtectionLevel ProtectionLevel;
+        internal bool BuiltIn;
+        internal bool IsDraft;
+        internal int IDOriginal;
+        internal DateTime ServerUpdating;
+        internal bool IsDeleted;
+        internal bool NoChangeMark;
+        private bool _SignedAsDeleted;
+        private bool _Dirty;
+        private readonly Dictionary<string, object> _Values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+
+        internal void Init(BusinessCore core, ObjectTypeDef typeDef, DataRow row)
+        {
+            Core = core;
+            TypeDef = typeDef;
+            if (row != null)
+                ReadRow(row);
+        }
+
+        private void ReadRow(DataRow row)
+        {
+            ID = (int)row["intIDISObject"];
+            _UniqueID = (string)row["strUniqueID"];
+            VersionID = (int)row["intVersionID"];
+            CreatedOn = (DateTime)row["datCreatedOn"];
+            ChangedOn = (DateTime)row["datChangedOn"];
+            ProtectionLevel = (ISObject.EnumProtectionLevel)row["intProtectionLevel"];
+            BuiltIn = (bool)row["bitBuiltIn"];
+            IsDraft = (bool)row["bitIsDraft"];
+            IDOriginal = row.IsNull("intIDOriginal") ? 0 : (int)row["intIDOriginal"];
+            ServerUpdating = row.IsNull("datServerUpdating") ? DateTime.MinValue : (DateTime)row["datServerUpdating"];
+            IsDeleted = (bool)row["bitIsDeleted"];
+            _Values.Clear();
+            foreach (PropertyDef property in TypeDef.Properties.Values)
+            {
+                string text = row.IsNull(property.Name) ? null : (string)row[property.Name];
+                if (property.Kind == EnumPropertyKind.Pictures)
+                    _Values[property.Name] = text == null ? new List<PictureInfo>()
+                        : text.Split('\n').Select(p => new PictureInfo { Path = p }).ToList();
+                else
+                    _Values[property.Name] = text;
+            }
+            _SignedAsDeleted = false;
+            _Dirty = false;
+        }
+
+        private void WriteRow(DataRow row)
+        {
+            row["intIDISObjectType"] = TypeDef.ID;
+            row["strUniqueID"] = _UniqueID;
+            row["intVersionID"] = VersionID;
+            row["datCreatedOn"] = CreatedOn;
+            row["datChangedOn"] = ChangedOn;
+            row["intProtectionLevel"] = (int)ProtectionLevel;
+            row["bitBuiltIn"] = BuiltIn;
+            row["bitIsDraft"] = IsDraft;
+            row["intIDOriginal"] = IDOriginal == 0 ? (object)DBNull.Value : IDOriginal;
+            row["datServerUpdating"] = ServerUpdating == DateTime.MinValue ? (object)DBNull.Value : ServerUpdating;
+            row["bitIsDeleted"] = IsDeleted;
+            foreach (PropertyDef property in TypeDef.Properties.Values)
+            {
+                object value = GetRaw(property.Name);
+                List<PictureInfo> pictures = value as List<PictureInfo>;
+                if (pictures != null)
+                    value = pictures.Count == 0 ? null : string.Join("\n", pictures.Select(p => p.Path));
+                row[property.Name] = value ?? DBNull.Value;
+            }
+        }
+
+        protected PropertyDef GetPropertyDef(string name)
+        {
+            PropertyDef result;
+            if (!TypeDef.Properties.TryGetValue(name, out result))
+                throw new ArgumentException("Object type " + TypeDef.Name + " has no property " + name);
+            return result;
+        }
+
+        private object GetRaw(string name)
+        {
+            object value;
+            return _Values.TryGetValue(name, out value) ? value : null;
+        }
+
+        /// <summary>
+        /// The exchange text of a value or reference property (null where it has none).
+        /// </summary>
+        public string GetPropertyText(string name)
+        {
+            return GetRaw(name) as string;
+        }
+
+        protected T GetValue<T>(string name)
+        {
+            string text = GetPropertyText(name);
+            return text == null ? default(T) : (T)StaticFunctions.ConvertToSystemType(text, typeof(T));
+        }
+
+        /// <summary>
+        /// Sets a value or reference property from its exchange text (or from a value, kept in invariant culture).
+        /// </summary>
+        public void SetPropertyValue(string name, object value)
+        {
+            GetPropertyDef(name);
+            string text = value == null ? null : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
+            if (text == string.Empty)
+                text = null;
+            if (GetPropertyText(name) != text)
+            {
+                _Values[name] = text;
+                _Dirty = true;
+            }
+        }
+
+        public bool IsInserted { get { return ID == 0; } }
+
+        public int PrimaryKey { get { return ID; } }
+
+        /// <summary>
+        /// Starts an update from the saved state: changes not saved are dropped.
+        /// </summary>
+        public void PrepareForUpdate()
+        {
+            if (IsInserted)
+                return;
+            lock (Core.DBEngineMod.SyncRoot)
+            {
+                DataRow row = Core.ObjectTable.Rows.Find(ID);
+                if (row != null)
+                    ReadRow(row);
+            }
+        }
+
+        /// <summary>
+        /// Sets the default values of the type's properties that have no value.
+        /// </summary>
+        public void PrefillValues()
+        {
+            foreach (PropertyDef property in TypeDef.Properties.Values)
+                if (property.Default != null && GetRaw(property.Name) == null)
+                    SetPropertyValue(property.Name, property.Default);
+        }
+
+        public void SignedAsDeleted()
+        {
+            _SignedAsDeleted = true;
+        }
+
+        public EnumSaveState GetTotalSaveState()
+        {
+            if (IsInserted)
+                return EnumSaveState.ssInsert;
+            if (_SignedAsDeleted && !IsDeleted)
+                return EnumSaveState.ssDelete;
+            return _Dirty ? EnumSaveState.ssUpdate : EnumSaveState.ssIgnore;
+        }
+
+        /// <summary>
+        /// Checks the rules of the object before it is saved: each value converts to its property's type, each
+        /// reference names a saved object.
+        /// </summary>
+        protected virtual void Validate()
+        {
+            foreach (PropertyDef property in TypeDef.Properties.Values)
+            {
+                string text = GetPropertyText(property.Name);
+                if (text != null && property.Kind == EnumPropertyKind.Reference && !Core.ReferenceExists(property.ObjectType, text))
+                    throw new Exceptions.EdbItmNotExists(string.Format("{0} '{1}' of {2} does not exist.", property.ObjectType, text, property.Name));
+                if (property.Kind != EnumPropertyKind.Value || text == null)
+                    continue;
+                try
+                {
+                    StaticFunctions.ConvertToSystemType(text, property.ValueType);
+                }
+                catch (Exception e) when (e is FormatException || e is InvalidCastException || e is OverflowException || e is ArgumentException)
+                {
+                    throw new FormatException(string.Format("Value '{0}' of {1} is not a valid {2}.", text, property.Name, property.ValueType.Name), e);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Writes the object to the database where it is new, changed or signed as deleted.
+        /// </summary>
+        public virtual void Save()
+        {
+            EnumSaveState state = GetTotalSaveState();
+            if (state == EnumSaveState.ssIgnore || (state == EnumSaveState.ssInsert && _SignedAsDeleted))
+                return;
+            if (state != EnumSaveState.ssDelete)
+                Validate();
+            lock (Core.DBEngineMod.SyncRoot)
+            {
+                DataTable table = Core.ObjectTable;
+                DateTime now = DateTime.Now;
+                DataRow row;
+                if (state == EnumSaveState.ssInsert)
+                {
+                    row = table.NewRow();
+                    CreatedOn = now;
+                }
+                else
+                    row = table.Rows.Find(ID);
+                ChangedOn = now;
+                IsDeleted = _SignedAsDeleted;
+                WriteRow(row);
+                if (state == EnumSaveState.ssInsert)
+                {
+                    table.Rows.Add(row);
+                    ID = (int)row["intIDISObject"];
+                }
+            }
+            _Dirty = false;
+            if (!NoChangeMark)
+                Core.AddChangeObject(this, state);
+            NoChangeMark = false;
+        }
+
+        public virtual Task SaveAsync()
+        {
+            Save();
+            return Task.FromResult(0);
+        }
+
+        /// <summary>
+        /// Loads the values of the record element for the properties of the config item, then saves the object;
+        /// a record with Deleted="1" deletes it.
+        /// </summary>
+        public void LoadFromXml(XmlElement element, ExchConfigItem item)
+        {
+            if (StaticFunctions.BoolFromString(StaticFunctions.GetAttributeValue(element, "Deleted")))
+                SignedAsDeleted();
+            else
+            {
+                VersionID = (int)StaticFunctions.GetAttributeValue(element, "VersionID", typeof(int), VersionID);
+                foreach (ExchConfigItem child in item.Items)
+                {
+                    PropertyDef property = GetPropertyDef(child.Property);
+                    XmlElement valueElement = element[child.Property];
+                    if (valueElement == null)
+                        continue;
+                    if (property.Kind == EnumPropertyKind.Reference)
+                        SetPropertyValue(property.Name, StaticFunctions.GetAttributeValue(valueElement, "UniqueID"));
+                    else if (property.Kind == EnumPropertyKind.Pictures)
+                    {
+                        _Values[property.Name] = valueElement.SelectNodes("PICTURE").Cast<XmlNode>()
+                            .Select(n => new PictureInfo { Path = n.InnerText }).ToList();
+                        _Dirty = true;
+                    }
+                    else
+                        SetPropertyValue(property.Name, valueElement.InnerText);
+                }
+            }
+            Save();
+        }
+
+        public Task LoadFromXmlAsync(XmlElement element, ExchConfigItem item)
+        {
+            LoadFromXml(element, item);
+            return Task.FromResult(0);
+        }
+
+        /// <summary>
+        /// Writes the object into its record element: UniqueID, VersionID, Deleted and an element per property
+        /// of the config item.
+        /// </summary>
+        public void ToXml(XmlElement element, ExchConfigItem item, int level)
+        {
+            element.SetAttribute("UniqueID", _UniqueID);
+            element.SetAttribute("VersionID", VersionID.ToString());
+            if (IsDeleted)
+                element.SetAttribute("Deleted", "1");
+            foreach (ExchConfigItem child in item.Items)
+            {
+                PropertyDef property = GetPropertyDef(child.Property);
+                XmlElement valueElement = element.OwnerDocument.CreateElement(child.Property);
+                if (property.Kind == EnumPropertyKind.Reference)
+                {
+                    if (GetPropertyText(property.Name) != null)
+                        valueElement.SetAttribute("UniqueID", GetPropertyText(property.Name));
+                }
+                else if (property.Kind == EnumPropertyKind.Pictures)
+                {
+                    foreach (PictureInfo picture in (List<PictureInfo>)GetRaw(property.Name) ?? new List<PictureInfo>())
+                        valueElement.AppendChild(element.OwnerDocument.CreateElement("PICTURE")).InnerText = picture.Path;
+                }
+                else
+                    valueElement.InnerText = GetPropertyText(property.Name) ?? string.Empty;
+                element.AppendChild(valueElement);
+            }
+        }
+
+        /// <summary>
+        /// Empties the picture lists among the properties of the config item and saves the object; false where they
+        /// were empty already.
+        /// </summary>
+        public bool ClearCollections(ExchConfigItem item)
+        {
+            bool cleared = false;
+            foreach (ExchConfigItem child in item.Items)
+            {
+                List<PictureInfo> pictures = GetRaw(child.Property) as List<PictureInfo>;
+                if (pictures != null && pictures.Count > 0)
+                {
+                    pictures.Clear();
+                    _Dirty = cleared = true;
+                }
+            }
+            if (cleared)
+                Save();
+            return cleared;
+        }
+
+        /// <summary>
+        /// The pictures of the object.
+        /// </summary>
+        public PictureInfo[] GetPictureInfos(EnumPictureInfoSource? source = null)
+        {
+            return _Values.Values.OfType<List<PictureInfo>>().SelectMany(p => p).ToArray();
+        }
+
+        /// <summary>
+        /// Moves the paths of the object's pictures into the directory.
+        /// </summary>
+        public void ReUpdateFilePaths(string directory)
+        {
+            foreach (PictureInfo picture in GetPictureInfos())
+                picture.Path = System.IO.Path.Combine(directory, System.IO.Path.GetFileName(picture.Path));
+        }
     }
 
+    /// <summary>
+    /// The system record of an IS object: its type, external ID, dates, protection and deletion.
+    /// </summary>
     public class ISObject : BaseBusinessObject
     {
         public enum EnumProtectionLevel
@@ -78,31 +415,81 @@ namespace Quaretix.InShop.BusinessLayer
             NONE, xPRIVATE, PRIVATE, LINK, UNIQUE, SYSTEM, BUILTIN
         }
 
-        public bool BuiltIn { get { throw new NotImplementedException(); } }
-        public EnumProtectionLevel OriginalProtectionLevel { get { throw new NotImplementedException(); } }
-        public bool IsDeleted { get { throw new NotImplementedException(); } }
-        public bool IsDraft { get { throw new NotImplementedException(); } }
-        public DateTime CreatedOn { get { throw new NotImplementedException(); } }
-        public DateTime ChangedOn { get { throw new NotImplementedException(); } }
-        public string ExternalID { get { throw new NotImplementedException(); } }
-        public int IDISObjectType { get { throw new NotImplementedException(); } }
-        public DateTime ServerUpdating { get { throw new NotImplementedException(); } }
+        private readonly BaseBusinessObject _Owner;
+
+        internal ISObject(BaseBusinessObject owner)
+        {
+            _Owner = owner;
+        }
+
+        public new bool BuiltIn { get { return _Owner.BuiltIn; } }
+        public EnumProtectionLevel OriginalProtectionLevel { get { return _Owner.ProtectionLevel; } }
+        public new bool IsDeleted { get { return _Owner.IsDeleted; } }
+        public new bool IsDraft { get { return _Owner.IsDraft; } }
+        public new DateTime CreatedOn { get { return _Owner.CreatedOn; } }
+        public new DateTime ChangedOn { get { return _Owner.ChangedOn; } }
+        public string ExternalID { get { return _Owner._UniqueID; } }
+        public int IDISObjectType { get { return _Owner.TypeDef.ID; } }
+        public new DateTime ServerUpdating { get { return _Owner.ServerUpdating; } }
     }
 
     public class ISObjectBase : BaseBusinessObject
     {
-        public string UniqueID { get { throw new NotImplementedException(); } }
-        public ISObject ISObject { get { throw new NotImplementedException(); } }
-        public string ProtocolIdentity { get { throw new NotImplementedException(); } }
-        public DateTime ChangedOn { get { throw new NotImplementedException(); } }
-        public void DisableChangeMark() { throw new NotImplementedException(); }
-        public bool IsPartiallyUpdatedAndNotSaved() { throw new NotImplementedException(); }
-        public bool WasCurrentlyPartiallyUpdated() { throw new NotImplementedException(); }
-        public bool HasOriginalObject() { throw new NotImplementedException(); }
-        public void LoadFromXml(XmlElement element, bool partial, ExchConfigItem item) { throw new NotImplementedException(); }
-        public Task LoadFromXmlAsync(XmlElement element, bool partial, ExchConfigItem item) { throw new NotImplementedException(); }
-    }
+        private bool _PartiallyUpdated;
 
+        public string UniqueID { get { return _UniqueID; } }
+        public ISObject ISObject { get { return new ISObject(this); } }
+        public new DateTime ChangedOn { get { return base.ChangedOn; } }
+
+        /// <summary>
+        /// How the import error table names the object: its name, else its UniqueID.
+        /// </summary>
+        public virtual string ProtocolIdentity
+        {
+            get { return TypeDef.Properties.ContainsKey("NAME") && GetPropertyText("NAME") != null ? GetPropertyText("NAME") : UniqueID; }
+        }
+
+        /// <summary>
+        /// The next save writes no change object.
+        /// </summary>
+        public void DisableChangeMark()
+        {
+            NoChangeMark = true;
+        }
+
+        public bool IsPartiallyUpdatedAndNotSaved()
+        {
+            return _PartiallyUpdated && GetTotalSaveState() != EnumSaveState.ssIgnore;
+        }
+
+        public bool WasCurrentlyPartiallyUpdated()
+        {
+            return _PartiallyUpdated;
+        }
+
+        /// <summary>
+        /// A draft made from a saved object has that object as its original.
+        /// </summary>
+        public bool HasOriginalObject()
+        {
+            return IDOriginal != 0;
+        }
+
+        /// <summary>
+        /// Loads a record that may hold only part of the object's properties (bind).
+        /// </summary>
+        public void LoadFromXml(XmlElement element, bool partial, ExchConfigItem item)
+        {
+            _PartiallyUpdated = partial;
+            LoadFromXml(element, item);
+        }
+
+        public Task LoadFromXmlAsync(XmlElement element, bool partial, ExchConfigItem item)
+        {
+            LoadFromXml(element, partial, item);
+            return Task.FromResult(0);
+        }
+    }
     public class Product : ISObjectBase
     {
         public class CloneProductOptions
