@@ -4,6 +4,7 @@ using System.Linq;
 using System.Xml;
 using Quaretix.InShop.BusinessLayer;
 using Quaretix.InShop.BusinessLayer.DataExchangeConfig;
+using Quaretix.InShop.DataTransfer;
 
 namespace Quaretix.InShop.DataExchange.Tests
 {
@@ -61,6 +62,30 @@ namespace Quaretix.InShop.DataExchange.Tests
         }
 
         /// <summary>
+        /// "UID=NAME ..." of the saved objects of the type.
+        /// </summary>
+        public string NamesByUniqueID(string type)
+        {
+            return string.Join(" ", UniqueIDs(type).Select(u => u + "=" + Find(type, u).GetPropertyText("NAME")));
+        }
+
+        /// <summary>
+        /// Sets a system column of the saved object, as the shop's administration does.
+        /// </summary>
+        public void SetSystem(string uid, string column, object value)
+        {
+            foreach (System.Data.DataRow row in Db.Data.Tables["ISObject"].Select("strUniqueID = '" + uid + "'"))
+                row[column] = value;
+        }
+
+        public XmlDocument ExchangeConfig(string configs)
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml("<ExchangeConfig>" + configs + "</ExchangeConfig>");
+            return doc;
+        }
+
+        /// <summary>
         /// Writes an exchange file: DATA with its attributes around the records.
         /// </summary>
         public string File(string dataAttributes, params string[] records)
@@ -70,9 +95,9 @@ namespace Quaretix.InShop.DataExchange.Tests
             return file;
         }
 
-        public Importer Importer(string file, string configName, string actionName = "IMPORT")
+        public Importer Importer(string file, string configName, UserData userData = null, string actionName = "IMPORT")
         {
-            Importer importer = new Importer(Core);
+            Importer importer = new Importer(Core, userData);
             importer.DataFile = file;
             importer.ActionName = actionName;
             importer.ExchConfig = new ExchConfig(ExchangeConfigFile, configName);

@@ -784,6 +784,9 @@ namespace Quaretix.InShop.DataExchange
       MemoryStream ms = new MemoryStream();
       XmlTextWriter XmlWriter = new XmlTextWriter(ms, null);
       xslt.Transform(_Data, XmlWriter);
+      XmlWriter.Flush();
+      ms.Position = 0;
+      _Data = new XmlDataDocument();
       _Data.Load(XmlWriter.BaseStream);
       XmlWriter.Close();
     }
