@@ -18,7 +18,7 @@ namespace Quaretix.InShop.BusinessLayer
 
         /// <summary>
         /// A new, empty database with the tables of the saved business objects (ISObject, one column per property,
-        /// added by EnsureObjectColumns) and of their changes (ChangeObject).
+        /// added by EnsureObjectColumns), of the products' amounts per storeroom and of the objects' changes.
         /// </summary>
         public DBEngine()
         {
@@ -30,6 +30,7 @@ namespace Quaretix.InShop.BusinessLayer
             objects.PrimaryKey = new[] { id };
             objects.Columns.Add("intIDISObjectType", typeof(int));
             objects.Columns.Add("strUniqueID", typeof(string));
+            objects.Columns.Add("strExternalID", typeof(string));
             objects.Columns.Add("intVersionID", typeof(int));
             objects.Columns.Add("bitIsDeleted", typeof(bool));
             objects.Columns.Add("datCreatedOn", typeof(DateTime));
@@ -40,6 +41,13 @@ namespace Quaretix.InShop.BusinessLayer
             objects.Columns.Add("intIDOriginal", typeof(int));
             objects.Columns.Add("datServerUpdating", typeof(DateTime));
             objects.Columns.Add("strTextID", typeof(string));
+            DataTable stock = _Data.Tables.Add("ProductInStoreroom");
+            stock.Columns.Add("intIDProduct", typeof(int));
+            stock.Columns.Add("strStoreroomUID", typeof(string));
+            stock.Columns.Add("fltAmount", typeof(double));
+            stock.Columns.Add("datAmountValidOn", typeof(DateTime));
+            stock.Columns.Add("strIDES2", typeof(string));
+            stock.Columns.Add("datChanged", typeof(DateTime));
             DataTable changes = _Data.Tables.Add("ChangeObject");
             DataColumn changeID = changes.Columns.Add("intIDChangeObject", typeof(int));
             changeID.AutoIncrement = true;
@@ -231,6 +239,11 @@ namespace Quaretix.InShop.BusinessLayer
             DataRow row = table.NewRow();
             foreach (string column in ImportErrorColumns)
                 row[column] = args.ContainsKey(column) ? args[column] : DBNull.Value;
+            // the procedure inserts into a table named by its arguments through dynamic SQL, where the callers
+            // doubled the quotes of the description and the identity
+            foreach (string column in new[] { "strErrorDescription", "ProtocolIdentity" })
+                if (row[column] is string)
+                    row[column] = ((string)row[column]).Replace("''", "'");
             table.Rows.Add(row);
             return 1;
         }

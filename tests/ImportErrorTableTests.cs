@@ -36,7 +36,7 @@ namespace Quaretix.InShop.DataExchange.Tests
             Assert.Equal("Chair", first["ProtocolIdentity"]);
             DataRow second = errors.Rows[1];
             Assert.Equal("P2", second["strExternalID"]);
-            Assert.Contains("it''s locked", (string)second["strErrorDescription"]);
+            Assert.Contains("it's locked", (string)second["strErrorDescription"]);
             Assert.Contains("inner", (string)second["strErrorDescription"]);
 
             table.Destroy();

@@ -187,12 +187,23 @@ namespace Quaretix.InShop.BusinessLayer
 
         /// <summary>
         /// The saved object of the class with the external ID; where there is none, null or EdbItmNotExists.
-        /// With IS object caching on, objects of the cacheable classes come from the container.
         /// </summary>
         public BaseBusinessObject GetISObjectByExternalID(Type type, string externalID, bool throwIfMissing)
         {
-            bool cacheable = ISObjectCachingEnabled && CacheableISObjects != null && CacheableISObjects.Contains(type);
-            string key = type.Name + "|" + (externalID ?? string.Empty).ToLowerInvariant();
+            BaseBusinessObject result = Lookup(GetTypeDef(type), "strExternalID", externalID);
+            if (result == null && throwIfMissing)
+                throw new Exceptions.EdbItmNotExists(type.Name + " " + externalID + " does not exist.");
+            return result;
+        }
+
+        /// <summary>
+        /// The saved object of the type whose column holds the value. With IS object caching on, objects of the
+        /// cacheable classes come from the container, and its counters count the lookups and the hits.
+        /// </summary>
+        private BaseBusinessObject Lookup(ObjectTypeDef def, string column, string value)
+        {
+            bool cacheable = ISObjectCachingEnabled && CacheableISObjects != null && CacheableISObjects.Contains(def.ObjectClass);
+            string key = def.Name + "|" + column + "|" + (value ?? string.Empty).ToLowerInvariant();
             BaseBusinessObject result;
             if (cacheable)
             {
@@ -203,11 +214,17 @@ namespace Quaretix.InShop.BusinessLayer
                     return result;
                 }
             }
-            result = FindByUniqueID(GetTypeDef(type), externalID);
-            if (result == null && throwIfMissing)
-                throw new Exceptions.EdbItmNotExists(type.Name + " " + externalID + " does not exist.");
+            result = FindObjects(def, r => !r.IsNull(column) && string.Equals((string)r[column], value, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
             if (cacheable && result != null)
                 _Container[key] = result;
+            return result;
+        }
+
+        private T LookupOrThrow<T>(string column, string value) where T : BaseBusinessObject
+        {
+            T result = (T)Lookup(GetTypeDef(typeof(T)), column, value);
+            if (result == null)
+                throw new Exceptions.EdbItmNotExists(typeof(T).Name + " with " + column + " '" + value + "' does not exist.");
             return result;
         }
 
@@ -215,6 +232,7 @@ namespace Quaretix.InShop.BusinessLayer
         {
             ISObjectBase result = (ISObjectBase)NewObject(type.Def, null);
             result._UniqueID = externalID;
+            result.ExternalID = externalID;
             return result;
         }
 
@@ -241,7 +259,7 @@ namespace Quaretix.InShop.BusinessLayer
             bool manufacturer = CanUseManufacturerCache && typeName == "Manufacturer";
             if (manufacturer && _ManufacturerCache.Contains(uniqueID))
                 return true;
-            bool exists = FindByUniqueID(Config.GetObjectType(typeName), uniqueID) != null;
+            bool exists = Lookup(Config.GetObjectType(typeName), "strUniqueID", uniqueID) != null;
             if (exists && manufacturer)
                 _ManufacturerCache.Add(uniqueID);
             return exists;
@@ -316,12 +334,92 @@ namespace Quaretix.InShop.BusinessLayer
 
         #endregion
 
-        public Storeroom GetMainStoreroom() { throw new NotImplementedException(); }
-        public Storeroom GetStoreroom(string uniqueID) { throw new NotImplementedException(); }
-        public Product GetDraftProduct(string catalogueNumber) { throw new NotImplementedException(); }
-        public Product GetProduct(string catalogueNumber) { throw new NotImplementedException(); }
-        public Product GetProduct(int idProduct, bool throwIfMissing) { throw new NotImplementedException(); }
-        public Account GetAccount(string username) { throw new NotImplementedException(); }
+        #region products
+
+        /// <summary>
+        /// The storeroom marked as main, null where there is none.
+        /// </summary>
+        public Storeroom GetMainStoreroom()
+        {
+            return (Storeroom)FindObjects(GetTypeDef(typeof(Storeroom)), r => Misc.General.StaticFunctions.BoolFromString(r["ISMAIN"] as string)).FirstOrDefault();
+        }
+
+        public Storeroom GetStoreroom(string uniqueID)
+        {
+            return (Storeroom)Lookup(GetTypeDef(typeof(Storeroom)), "strUniqueID", uniqueID);
+        }
+
+        /// <summary>
+        /// The draft product with the catalogue number, null where there is none.
+        /// </summary>
+        public Product GetDraftProduct(string catalogueNumber)
+        {
+            return (Product)FindObjects(GetTypeDef(typeof(Product)), r => (bool)r["bitIsDraft"]
+                && string.Equals(r["CATALOGUENUMBER"] as string, catalogueNumber, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+        }
+
+        public Product GetProduct(string catalogueNumber)
+        {
+            return LookupOrThrow<Product>("CATALOGUENUMBER", catalogueNumber);
+        }
+
+        public Product GetProduct(int idProduct, bool throwIfMissing)
+        {
+            Product result = LoadObject(idProduct) as Product;
+            if (result == null && throwIfMissing)
+                throw new Exceptions.EdbItmNotExists("Product " + idProduct + " does not exist.");
+            return result;
+        }
+
+        public Account GetAccount(string username)
+        {
+            return LookupOrThrow<Account>("USERNAME", username);
+        }
+
+        internal List<ProductInStoreroom> LoadProductInStorerooms(int idProduct)
+        {
+            lock (DBEngineMod.SyncRoot)
+            {
+                return DBEngineMod.Data.Tables["ProductInStoreroom"].Select("intIDProduct = " + idProduct).Select(r => new ProductInStoreroom((string)r["strStoreroomUID"])
+                {
+                    Amount = (double)r["fltAmount"],
+                    AmountValidOn = r.IsNull("datAmountValidOn") ? DateTime.MinValue : (DateTime)r["datAmountValidOn"],
+                    IDES2 = r["strIDES2"] as string,
+                    Changed = (DateTime)r["datChanged"]
+                }).ToList();
+            }
+        }
+
+        internal void SaveProductInStorerooms(int idProduct, List<ProductInStoreroom> items)
+        {
+            lock (DBEngineMod.SyncRoot)
+            {
+                DataTable table = DBEngineMod.Data.Tables["ProductInStoreroom"];
+                foreach (DataRow row in table.Select("intIDProduct = " + idProduct))
+                    table.Rows.Remove(row);
+                foreach (ProductInStoreroom item in items)
+                    table.Rows.Add(idProduct, item.StoreroomUniqueID, item.Amount,
+                        item.AmountValidOn == DateTime.MinValue ? (object)DBNull.Value : item.AmountValidOn, item.IDES2, item.Changed);
+            }
+        }
+
+        /// <summary>
+        /// The saved text of a property, read straight from the database.
+        /// </summary>
+        internal string GetSavedValue(int id, string column)
+        {
+            lock (DBEngineMod.SyncRoot)
+                return ObjectTable.Rows.Find(id)[column] as string;
+        }
+
+        internal void SetSavedValue(int id, string column, string value)
+        {
+            lock (DBEngineMod.SyncRoot)
+                ObjectTable.Rows.Find(id)[column] = value;
+        }
+
+        #endregion
+
         public Country GetCountry(string code) { throw new NotImplementedException(); }
         public Level GetLevelRoot() { throw new NotImplementedException(); }
 

@@ -72,6 +72,7 @@ namespace Quaretix.InShop.BusinessLayer
         internal ObjectTypeDef TypeDef;
         internal int ID;
         internal string _UniqueID;
+        internal string ExternalID;
         internal int VersionID;
         internal DateTime CreatedOn;
         internal DateTime ChangedOn;
@@ -98,6 +99,7 @@ namespace Quaretix.InShop.BusinessLayer
         {
             ID = (int)row["intIDISObject"];
             _UniqueID = (string)row["strUniqueID"];
+            ExternalID = (string)row["strExternalID"];
             VersionID = (int)row["intVersionID"];
             CreatedOn = (DateTime)row["datCreatedOn"];
             ChangedOn = (DateTime)row["datChangedOn"];
@@ -125,6 +127,7 @@ namespace Quaretix.InShop.BusinessLayer
         {
             row["intIDISObjectType"] = TypeDef.ID;
             row["strUniqueID"] = _UniqueID;
+            row["strExternalID"] = ExternalID;
             row["intVersionID"] = VersionID;
             row["datCreatedOn"] = CreatedOn;
             row["datChangedOn"] = ChangedOn;
@@ -285,11 +288,28 @@ namespace Quaretix.InShop.BusinessLayer
                     table.Rows.Add(row);
                     ID = (int)row["intIDISObject"];
                 }
+                OnSaved();
             }
             _Dirty = false;
             if (!NoChangeMark)
                 Core.AddChangeObject(this, state);
             NoChangeMark = false;
+        }
+
+        /// <summary>
+        /// Writes what the object keeps beside its row, within the save.
+        /// </summary>
+        protected virtual void OnSaved()
+        {
+        }
+
+        /// <summary>
+        /// A saved object of the type, other than this one, whose column holds the value (letter case ignored).
+        /// </summary>
+        protected BaseBusinessObject FindOther(string column, string value)
+        {
+            return Core.FindObjects(TypeDef, r => !r.IsNull(column) && string.Equals((string)r[column], value, StringComparison.OrdinalIgnoreCase)
+                && (int)r["intIDISObject"] != ID).FirstOrDefault();
         }
 
         public virtual Task SaveAsync()
@@ -299,8 +319,8 @@ namespace Quaretix.InShop.BusinessLayer
         }
 
         /// <summary>
-        /// Loads the values of the record element for the properties of the config item, then saves the object;
-        /// a record with Deleted="1" deletes it.
+        /// Loads the values of the record element for the properties of the config item (a new object takes its
+        /// UniqueID too), then saves the object; a record with Deleted="1" deletes it.
         /// </summary>
         public void LoadFromXml(XmlElement element, ExchConfigItem item)
         {
@@ -308,6 +328,8 @@ namespace Quaretix.InShop.BusinessLayer
                 SignedAsDeleted();
             else
             {
+                if (IsInserted)
+                    _UniqueID = ExternalID = StaticFunctions.GetAttributeValue(element, "UniqueID", _UniqueID);
                 VersionID = (int)StaticFunctions.GetAttributeValue(element, "VersionID", typeof(int), VersionID);
                 foreach (ExchConfigItem child in item.Items)
                 {
@@ -428,7 +450,7 @@ namespace Quaretix.InShop.BusinessLayer
         public new bool IsDraft { get { return _Owner.IsDraft; } }
         public new DateTime CreatedOn { get { return _Owner.CreatedOn; } }
         public new DateTime ChangedOn { get { return _Owner.ChangedOn; } }
-        public string ExternalID { get { return _Owner._UniqueID; } }
+        public new string ExternalID { get { return _Owner.ExternalID; } }
         public int IDISObjectType { get { return _Owner.TypeDef.ID; } }
         public new DateTime ServerUpdating { get { return _Owner.ServerUpdating; } }
     }
@@ -490,65 +512,263 @@ namespace Quaretix.InShop.BusinessLayer
             return Task.FromResult(0);
         }
     }
+    /// <summary>
+    /// A product: its catalogue number is unique among the saved products (drafts included), and it keeps its
+    /// amounts per storeroom (ProductInStoreroom table) beside its own storeroom and total amount.
+    /// </summary>
     public class Product : ISObjectBase
     {
         public class CloneProductOptions
         {
-            public CloneProductOptions(bool all) { throw new NotImplementedException(); }
+            public CloneProductOptions(bool allValues)
+            {
+                AllValues = allValues;
+                WithStorerooms = true;
+            }
+
+            /// <summary>
+            /// Empty values are cloned too.
+            /// </summary>
+            public bool AllValues { get; private set; }
             public bool WithStorerooms { get; set; }
         }
 
-        public string CatalogueNumber { get { throw new NotImplementedException(); } }
-        public Storeroom Storeroom { get { throw new NotImplementedException(); } }
-        public int IDStoreroom { get { throw new NotImplementedException(); } }
-        public int IDProduct { get { throw new NotImplementedException(); } }
+        private ProductInStoreroomCollection _Storerooms;
+
+        public string CatalogueNumber { get { return GetPropertyText("CATALOGUENUMBER"); } }
+        public string EAN { get { return GetPropertyText("EAN"); } }
+        public string Name { get { return GetPropertyText("NAME"); } }
+        public string IDES2 { get { return GetPropertyText("IDES2"); } }
+        public DateTime AmountInStoreValidOn { get { return GetValue<DateTime>("AMOUNTINSTOREVALIDON"); } }
+        public int IDProduct { get { return ID; } }
+
+        public double AmountInStore
+        {
+            get { return GetValue<double>("AMOUNTINSTORE"); }
+            set { SetPropertyValue("AMOUNTINSTORE", value); }
+        }
+
+        public Storeroom Storeroom
+        {
+            get { return GetPropertyText("STOREROOM") == null ? null : Core.GetStoreroom(GetPropertyText("STOREROOM")); }
+        }
+
+        public int IDStoreroom
+        {
+            get { return Storeroom == null ? 0 : Storeroom.IDStoreroom; }
+        }
+
+        public override string ProtocolIdentity
+        {
+            get { return string.IsNullOrEmpty(CatalogueNumber) ? base.ProtocolIdentity : "cn=" + CatalogueNumber; }
+        }
+
+        /// <summary>
+        /// While set, ProductInStorerooms keeps the collection it loaded instead of reading all the items anew.
+        /// </summary>
         public bool ProductInStoreroomsFromAllItemsDisabled { get; set; }
-        public ProductInStoreroomCollection ProductInStorerooms { get { throw new NotImplementedException(); } }
-        public double AmountInStore { get { throw new NotImplementedException(); } set { throw new NotImplementedException(); } }
-        public DateTime AmountInStoreValidOn { get { throw new NotImplementedException(); } }
-        public string IDES2 { get { throw new NotImplementedException(); } }
-        public string EAN { get { throw new NotImplementedException(); } }
-        public string Name { get { throw new NotImplementedException(); } }
-        public Storeroom AmountForStoreroom { set { throw new NotImplementedException(); } }
-        public ProductInStoreroomCollection getProductInStorerooms() { throw new NotImplementedException(); }
-        public void CloneItemTo(Product target, CloneProductOptions options, params string[] properties) { throw new NotImplementedException(); }
-        public ProductInStoreroom AddNewStoreroom(Storeroom storeroom) { throw new NotImplementedException(); }
-        public Task<ProductInStoreroom> AddNewStoreroomAsync(Storeroom storeroom) { throw new NotImplementedException(); }
+
+        public ProductInStoreroomCollection ProductInStorerooms
+        {
+            get
+            {
+                if (_Storerooms == null || !ProductInStoreroomsFromAllItemsDisabled)
+                    _Storerooms = getProductInStorerooms();
+                return _Storerooms;
+            }
+        }
+
+        /// <summary>
+        /// The saved storeroom items of the product (its own storeroom with its total amount where it has no item).
+        /// </summary>
+        public ProductInStoreroomCollection getProductInStorerooms()
+        {
+            ProductInStoreroomCollection result = new ProductInStoreroomCollection(Core.LoadProductInStorerooms(ID));
+            if (GetPropertyText("STOREROOM") != null && !result.ContainsStoreroom(GetPropertyText("STOREROOM")))
+                result.Items.Add(new ProductInStoreroom(GetPropertyText("STOREROOM")) { Amount = AmountInStore, AmountValidOn = AmountInStoreValidOn, Changed = ChangedOn });
+            return _Storerooms = result;
+        }
+
+        /// <summary>
+        /// The item of the storeroom, added where the product has none.
+        /// </summary>
+        public ProductInStoreroom AddNewStoreroom(Storeroom storeroom)
+        {
+            ProductInStoreroom item = ProductInStorerooms.Items.Find(i => string.Equals(i.StoreroomUniqueID, storeroom.UniqueID, StringComparison.OrdinalIgnoreCase));
+            if (item == null)
+                ProductInStorerooms.Items.Add(item = new ProductInStoreroom(storeroom.UniqueID));
+            item.Changed = DateTime.Now;
+            return item;
+        }
+
+        public Task<ProductInStoreroom> AddNewStoreroomAsync(Storeroom storeroom)
+        {
+            return Task.FromResult(AddNewStoreroom(storeroom));
+        }
+
+        /// <summary>
+        /// The amount just set is the amount in this storeroom; the total becomes the sum of the storerooms.
+        /// </summary>
+        public Storeroom AmountForStoreroom
+        {
+            set
+            {
+                AddNewStoreroom(value).Amount = AmountInStore;
+                AmountInStore = ProductInStorerooms.GetSumAmount() ?? 0;
+            }
+        }
+
+        /// <summary>
+        /// Copies the values of this product onto the target, but for the named properties (and the storeroom
+        /// without WithStorerooms).
+        /// </summary>
+        public void CloneItemTo(Product target, CloneProductOptions options, params string[] exceptProperties)
+        {
+            foreach (PropertyDef property in TypeDef.Properties.Values)
+            {
+                if (exceptProperties.Any(p => string.Equals(p, property.Name, StringComparison.OrdinalIgnoreCase))
+                    || (property.Name == "STOREROOM" && !options.WithStorerooms)
+                    || property.Name == "CATALOGUENUMBER" || property.Kind == EnumPropertyKind.Pictures)
+                    continue;
+                if (options.AllValues || GetPropertyText(property.Name) != null)
+                    target.SetPropertyValue(property.Name, GetPropertyText(property.Name));
+            }
+        }
+
+        protected override void Validate()
+        {
+            if (string.IsNullOrEmpty(CatalogueNumber))
+                throw new InvalidOperationException("EMPTYCATALOGUENUMBER: the product " + UniqueID + " has no catalogue number.");
+            BaseBusinessObject duplicate = FindOther("CATALOGUENUMBER", CatalogueNumber);
+            if (duplicate != null)
+                throw new InvalidOperationException("DUPLICATECATALOGUENUMBER: the catalogue number '" + CatalogueNumber + "' is used by the product "
+                    + duplicate._UniqueID + ".");
+            base.Validate();
+        }
+
+        protected override void OnSaved()
+        {
+            if (_Storerooms != null)
+                Core.SaveProductInStorerooms(ID, _Storerooms.Items);
+        }
     }
 
+    /// <summary>
+    /// The amount of a product in a storeroom.
+    /// </summary>
     public class ProductInStoreroom
     {
+        internal ProductInStoreroom(string storeroomUniqueID)
+        {
+            StoreroomUniqueID = storeroomUniqueID;
+        }
+
+        public string StoreroomUniqueID { get; private set; }
         public double Amount { get; set; }
         public DateTime AmountValidOn { get; set; }
         public string IDES2 { get; set; }
+        internal DateTime Changed { get; set; }
     }
 
     public class ProductInStoreroomCollection
     {
-        public void ResetOldItems(DateTime from) { throw new NotImplementedException(); }
-        public Task ResetOldItemsAsync(DateTime from) { throw new NotImplementedException(); }
-        public double? GetSumAmount() { throw new NotImplementedException(); }
-        public Task<double?> GetSumAmountAsync() { throw new NotImplementedException(); }
-        public bool ContainsStoreroom(string uniqueID) { throw new NotImplementedException(); }
+        internal ProductInStoreroomCollection(List<ProductInStoreroom> items)
+        {
+            Items = items;
+        }
+
+        public List<ProductInStoreroom> Items { get; private set; }
+
+        /// <summary>
+        /// Amounts not changed since the date become zero.
+        /// </summary>
+        public void ResetOldItems(DateTime from)
+        {
+            foreach (ProductInStoreroom item in Items)
+                if (item.Changed < from)
+                    item.Amount = 0;
+        }
+
+        public Task ResetOldItemsAsync(DateTime from)
+        {
+            ResetOldItems(from);
+            return Task.FromResult(0);
+        }
+
+        /// <summary>
+        /// The sum of the amounts, null where there are no items.
+        /// </summary>
+        public double? GetSumAmount()
+        {
+            return Items.Count == 0 ? (double?)null : Items.Sum(i => i.Amount);
+        }
+
+        public Task<double?> GetSumAmountAsync()
+        {
+            return Task.FromResult(GetSumAmount());
+        }
+
+        public bool ContainsStoreroom(string uniqueID)
+        {
+            return Items.Exists(i => string.Equals(i.StoreroomUniqueID, uniqueID, StringComparison.OrdinalIgnoreCase));
+        }
     }
 
     public class Storeroom : ISObjectBase
     {
-        public int IDStoreroom { get { throw new NotImplementedException(); } }
-        public bool IsMain { get { throw new NotImplementedException(); } }
+        public int IDStoreroom { get { return ID; } }
+        public bool IsMain { get { return GetValue<bool>("ISMAIN"); } }
     }
 
+    /// <summary>
+    /// An account: its login is unique among the saved accounts.
+    /// </summary>
     public class Account : ISObjectBase
     {
-        public string Username { get { throw new NotImplementedException(); } }
+        public string Username { get { return GetPropertyText("USERNAME"); } }
+
+        protected override void Validate()
+        {
+            if (!string.IsNullOrEmpty(Username) && FindOther("USERNAME", Username) != null)
+                throw new InvalidOperationException("EACCOUNTALREADYEXISTS: the login '" + Username + "' is used by another account.");
+            base.Validate();
+        }
     }
 
+    /// <summary>
+    /// An order; a return order needs its original order saved.
+    /// </summary>
     public class Order : ISObjectBase
     {
-        public string DocumentNumber { get { throw new NotImplementedException(); } }
+        public string DocumentNumber { get { return GetPropertyText("DOCUMENTNUMBER"); } }
+
+        protected override void Validate()
+        {
+            string original = GetPropertyText("ORIGINALORDER");
+            if (original != null && !Core.ReferenceExists("Order", original))
+            {
+                Exception e = new InvalidOperationException("The order " + UniqueID + " cannot be saved.",
+                    new OrderMissingException("The original order " + original + " does not exist."));
+                e.Data["Order.uid"] = original;
+                throw e;
+            }
+            base.Validate();
+        }
     }
 
-    public class Discount : ISObjectBase { }
+    /// <summary>
+    /// A discount: its external ID is unique among the saved discounts.
+    /// </summary>
+    public class Discount : ISObjectBase
+    {
+        protected override void Validate()
+        {
+            if (FindOther("strExternalID", ExternalID) != null)
+                throw new InvalidOperationException("DuplicatedStrExternalID: the external ID '" + ExternalID + "' is used by another discount.");
+            base.Validate();
+        }
+    }
+
     public class Language : ISObjectBase { }
     public class Currency : ISObjectBase { }
     public class PriceList : ISObjectBase { }
@@ -562,13 +782,48 @@ namespace Quaretix.InShop.BusinessLayer
     }
 
     /// <summary>
-    /// Resolves products of one import that take each other's catalogue numbers.
+    /// Products of one import that take each other's catalogue numbers: ResolveCircularReferences gives the saved
+    /// products of the group that another one wants a temporary number, so that each can then be saved with its new
+    /// number; FinalizeCircularReferences gives back their numbers to those that were not saved.
     /// </summary>
     public class CircularProductsUpdateResolver
     {
-        public void Add(Product product) { throw new NotImplementedException(); }
-        public void ResolveCircularReferences() { throw new NotImplementedException(); }
-        public void FinalizeCircularReferences() { throw new NotImplementedException(); }
-        public Task FinalizeCircularReferencesAsync() { throw new NotImplementedException(); }
+        private readonly List<Product> _Products = new List<Product>();
+        private readonly Dictionary<int, string> _Original = new Dictionary<int, string>();
+
+        public void Add(Product product)
+        {
+            _Products.Add(product);
+        }
+
+        public void ResolveCircularReferences()
+        {
+            HashSet<string> wanted = new HashSet<string>(_Products.Select(p => p.CatalogueNumber).Where(c => c != null), StringComparer.OrdinalIgnoreCase);
+            foreach (Product product in _Products.Where(p => !p.IsInserted))
+            {
+                string saved = product.Core.GetSavedValue(product.ID, "CATALOGUENUMBER");
+                if (saved != null && wanted.Contains(saved))
+                {
+                    _Original[product.ID] = saved;
+                    product.Core.SetSavedValue(product.ID, "CATALOGUENUMBER", "~" + product.UniqueID);
+                }
+            }
+        }
+
+        public void FinalizeCircularReferences()
+        {
+            foreach (KeyValuePair<int, string> original in _Original)
+            {
+                Product product = _Products.First(p => p.ID == original.Key);
+                if (product.Core.GetSavedValue(product.ID, "CATALOGUENUMBER") == "~" + product.UniqueID)
+                    product.Core.SetSavedValue(product.ID, "CATALOGUENUMBER", original.Value);
+            }
+        }
+
+        public Task FinalizeCircularReferencesAsync()
+        {
+            FinalizeCircularReferences();
+            return Task.FromResult(0);
+        }
     }
 }

@@ -2206,6 +2206,7 @@ namespace Quaretix.InShop.DataExchange
                       if (!string.IsNullOrEmpty(orderUID))
                       {
                         pIdent = pIdent + ", OrderUID: " + orderUID;
+                        MissingOrderUIDs.Add(orderUID);
                       }
                     }
                   }
