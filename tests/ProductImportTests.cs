@@ -223,5 +223,34 @@ namespace Quaretix.InShop.DataExchange.Tests
             Assert.True(_shop.Core.ContainerHitCount >= 1);
             Assert.Contains(string.Format("ISObjectCaching - count of get: {0}, count of hit: {1}", _shop.Core.ContainerGetCount, _shop.Core.ContainerHitCount), log.ToString());
         }
+    
+        [Fact]
+        public void LastDepartmentAndCategorizationAreDeletedOnlyAfterTheirReplacementsAreAdded()
+        {
+            _shop.Add("Level", "L1", "NAME", "Old");
+            _shop.Add("Level", "L2", "NAME", "New");
+            _shop.Add("Product", "P1", "CATALOGUENUMBER", "A");
+            _shop.Add("Categorization", "C1", "PRODUCT", "P1", "LEVEL", "L1");
+            _shop.Importer(_shop.File("Mode=\"all\"", "<CATEGORIZATION UniqueID=\"C2\"><PRODUCT UniqueID=\"P1\"/><LEVEL UniqueID=\"L2\"/></CATEGORIZATION>"), "Categorizations").Import("CATEGORIZATION");
+            _shop.Importer(_shop.File("Mode=\"all\"", "<LEVEL UniqueID=\"L3\"><NAME>Third</NAME></LEVEL>"), "Levels").Import("LEVEL");
+
+            Assert.Equal(new[] { "C2" }, _shop.UniqueIDs("Categorization"));
+            Assert.Equal(new[] { "L3" }, _shop.UniqueIDs("Level"));
+            Assert.Empty(ErrorIdentities());
+        }
+
+        [Fact]
+        public void DuplicatePriceErrorNamesPriceListCurrencyAndAmount()
+        {
+            _shop.Add("Product", "P1", "CATALOGUENUMBER", "A");
+            _shop.Add("PriceList", "PL", "NAME", "Retail");
+            _shop.Add("Currency", "CZK", "NAME", "Koruna");
+            _shop.Add("Price", "R1", "PRODUCT", "P1", "PRICELIST", "PL", "CURRENCY", "CZK", "MINAMOUNT", "1");
+            string record = "<PRICE UniqueID=\"R2\"><PRODUCT UniqueID=\"P1\"/><PRICELIST UniqueID=\"PL\"/><CURRENCY UniqueID=\"CZK\"/><MINAMOUNT>1</MINAMOUNT></PRICE>";
+
+            _shop.Importer(_shop.File("Mode=\"changes\"", record), "Prices").Import("PRICE");
+
+            Assert.Equal(new[] { "R2: R2, PriceListUID: PL, CurrencyUID: CZK, MinAmount: 1" }, ErrorIdentities());
+        }
     }
 }

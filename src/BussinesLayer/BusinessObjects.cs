@@ -259,6 +259,13 @@ namespace Quaretix.InShop.BusinessLayer
         }
 
         /// <summary>
+        /// Checks the rules of the object before its deletion is saved.
+        /// </summary>
+        protected virtual void ValidateDelete()
+        {
+        }
+
+        /// <summary>
         /// Writes the object to the database where it is new, changed or signed as deleted.
         /// </summary>
         public virtual void Save()
@@ -268,6 +275,8 @@ namespace Quaretix.InShop.BusinessLayer
                 return;
             if (state != EnumSaveState.ssDelete)
                 Validate();
+            else
+                ValidateDelete();
             lock (Core.DBEngineMod.SyncRoot)
             {
                 DataTable table = Core.ObjectTable;
@@ -308,8 +317,16 @@ namespace Quaretix.InShop.BusinessLayer
         /// </summary>
         protected BaseBusinessObject FindOther(string column, string value)
         {
-            return Core.FindObjects(TypeDef, r => !r.IsNull(column) && string.Equals((string)r[column], value, StringComparison.OrdinalIgnoreCase)
-                && (int)r["intIDISObject"] != ID).FirstOrDefault();
+            return FindOther(new[] { column }, new[] { value });
+        }
+
+        /// <summary>
+        /// A saved object of the type, other than this one, whose columns hold the values (letter case ignored).
+        /// </summary>
+        protected BaseBusinessObject FindOther(string[] columns, string[] values)
+        {
+            return Core.FindObjects(TypeDef, r => (int)r["intIDISObject"] != ID
+                && Enumerable.Range(0, columns.Length).All(i => string.Equals(r[columns[i]] as string, values[i], StringComparison.OrdinalIgnoreCase))).FirstOrDefault();
         }
 
         public virtual Task SaveAsync()
@@ -769,12 +786,55 @@ namespace Quaretix.InShop.BusinessLayer
         }
     }
 
+    /// <summary>
+    /// A price of a product in a price list and currency from a minimal amount: one for each of them.
+    /// </summary>
+    public class Price : ISObjectBase
+    {
+        protected override void Validate()
+        {
+            string[] key = { "PRODUCT", "PRICELIST", "CURRENCY", "MINAMOUNT" };
+            if (FindOther(key, key.Select(GetPropertyText).ToArray()) != null)
+            {
+                Exception e = new InvalidOperationException("DUPLICATEPRICE: the product " + GetPropertyText("PRODUCT") + " has this price already.");
+                e.Data["PriceListUID"] = GetPropertyText("PRICELIST");
+                e.Data["CurrencyUID"] = GetPropertyText("CURRENCY");
+                e.Data["MinAmount"] = GetPropertyText("MINAMOUNT");
+                throw e;
+            }
+            base.Validate();
+        }
+    }
+
+    /// <summary>
+    /// A product in a level: a product keeps at least one.
+    /// </summary>
+    public class Categorization : ISObjectBase
+    {
+        protected override void ValidateDelete()
+        {
+            if (FindOther("PRODUCT", GetPropertyText("PRODUCT")) == null)
+                throw new InvalidOperationException("EDELETELASTCATEGORIZATION: the product " + GetPropertyText("PRODUCT") + " would be in no level.");
+        }
+    }
+
+    /// <summary>
+    /// A level of the catalogue tree; the levels without a parent are departments, and the shop keeps at least one.
+    /// </summary>
+    public class Level : ISObjectBase
+    {
+        protected override void ValidateDelete()
+        {
+            if (GetPropertyText("PARENT") == null && FindOther("PARENT", null) == null)
+                throw new InvalidOperationException("EDELETELASTDEPARTMENT: " + UniqueID + " is the last department.");
+        }
+    }
+
     public class Language : ISObjectBase { }
     public class Currency : ISObjectBase { }
     public class PriceList : ISObjectBase { }
     public class Property : ISObjectBase { }
     public class Country : ISObjectBase { }
-    public class Level : ISObjectBase { }
 
     public class OrderMissingException : Exception
     {
