@@ -18,7 +18,8 @@ namespace Quaretix.InShop.BusinessLayer
 
         /// <summary>
         /// A new, empty database with the tables of the saved business objects (ISObject, one column per property,
-        /// added by EnsureObjectColumns), of the products' amounts per storeroom and of the objects' changes.
+        /// added by EnsureObjectColumns), of the products' amounts per storeroom, of the objects' changes, of the
+        /// exchanges and of the server's own settings.
         /// </summary>
         public DBEngine()
         {
@@ -58,6 +59,15 @@ namespace Quaretix.InShop.BusinessLayer
             changes.Columns.Add("intAction", typeof(int));
             changes.Columns.Add("datChanged", typeof(DateTime));
             changes.Columns.Add("strClientID", typeof(string));
+            changes.Columns.Add("strExchangeID", typeof(string));
+            changes.Columns.Add("bitPrepared", typeof(bool));
+            DataTable exchanges = _Data.Tables.Add("EXCH_Exchange");
+            exchanges.Columns.Add("strExchangeID", typeof(string));
+            exchanges.Columns.Add("datDateTime", typeof(DateTime));
+            exchanges.Columns.Add("datExportedTo", typeof(DateTime));
+            DataTable garbage = _Data.Tables.Add("SVRGarbage");
+            garbage.PrimaryKey = new[] { garbage.Columns.Add("strName", typeof(string)) };
+            garbage.Columns.Add("strValue", typeof(string));
         }
 
         private DBEngine(DataSet data)
@@ -175,6 +185,10 @@ namespace Quaretix.InShop.BusinessLayer
         #region statements
 
         static readonly Regex SelectAll = new Regex(@"^\s*SELECT\s+\*\s+FROM\s+\[((?:[^\]]|\]\])+)\]\s*$", RegexOptions.IgnoreCase);
+        static readonly Regex SelectTop = new Regex(@"^\s*SELECT\s+TOP\s+(\d+)\s+(.+?)\s+FROM\s+(\w+)\s+WHERE\s+(\w+)\s*=\s*@(\w+)\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+        // the products' catalogue numbers copied to the text IDs of their IS objects (ProductBase.strCatalogueNumber
+        // is the CATALOGUENUMBER column here)
+        static readonly Regex CatalogueNumbersToTextID = new Regex(@"^\s*update\s+dbo\.ISObject\s+Set\s+strTextID\s*=\s*ProductBase\.strCatalogueNumber\s", RegexOptions.IgnoreCase);
         static readonly Regex DropTable = new Regex(@"^\s*DROP\s+TABLE\s+\[((?:[^\]]|\]\])+)\]\s*$", RegexOptions.IgnoreCase);
 
         private Tuple<int, DataTable> RunStatement(string text, Dictionary<string, object> args)
@@ -187,6 +201,29 @@ namespace Quaretix.InShop.BusinessLayer
             {
                 _Data.Tables.Remove(GetTable(m.Groups[1].Value.Replace("]]", "]")));
                 return Tuple.Create(-1, (DataTable)null);
+            }
+            m = SelectTop.Match(text);
+            if (m.Success)
+            {
+                DataTable source = GetTable(m.Groups[3].Value);
+                DataTable result = new DataTable(source.TableName);
+                string[] columns = m.Groups[2].Value.Split(',').Select(c => c.Trim()).ToArray();
+                foreach (string column in columns)
+                    result.Columns.Add(column, source.Columns[column].DataType);
+                foreach (DataRow row in source.Rows.Cast<DataRow>().Where(r => Equals(r[m.Groups[4].Value], args[m.Groups[5].Value])).Take(int.Parse(m.Groups[1].Value)))
+                    result.Rows.Add(columns.Select(c => row[c]).ToArray());
+                return Tuple.Create(-1, result);
+            }
+            if (CatalogueNumbersToTextID.IsMatch(text))
+            {
+                int count = 0;
+                foreach (DataRow row in GetTable("ISObject").Rows)
+                    if ((int)row["intIDISObjectType"] == 4 && !(bool)row["bitIsDeleted"])
+                    {
+                        row["strTextID"] = row["CATALOGUENUMBER"];
+                        count++;
+                    }
+                return Tuple.Create(count, (DataTable)null);
             }
             throw new NotSupportedException("Statement not supported by the stand-in database: " + text);
         }
@@ -211,8 +248,53 @@ namespace Quaretix.InShop.BusinessLayer
                     return Tuple.Create(InsertImportError("tab_import_errors", args), (DataTable)null);
                 case "sp_insert_import_error_client_ex":
                     return Tuple.Create(InsertImportError("tab_import_errors_" + args["ClientID"], args), (DataTable)null);
+                case "sp_prepare_changeobjects_server":
+                    return Tuple.Create(PrepareChangeObjectsForExchange((string)args["strExchangeID"], args.ContainsKey("datDateFrom") ? (DateTime)args["datDateFrom"] : DateTime.MinValue), (DataTable)null);
+                case "sp_prepare_changeobjects_client_ex":
+                    return Tuple.Create(-1, PrepareChangeObjectsForClient((string)args["ClientID"], DateTime.MinValue));
+                case "sp_prepare_changeobjects_client_ex_for_es":
+                    PrepareChangeObjectsForClient((string)args["ClientID"], (DateTime)args["datFrom"]);
+                    return Tuple.Create(-1, (DataTable)null);
             }
             throw new DataException("Could not find stored procedure '" + name + "'.");
+        }
+
+        /// <summary>
+        /// Marks the client's change objects not yet prepared (changed since the date) as prepared for its export;
+        /// answers the date of the newest of them (now, where there is none).
+        /// </summary>
+        private DataTable PrepareChangeObjectsForClient(string clientID, DateTime from)
+        {
+            DateTime last = DateTime.MinValue;
+            foreach (DataRow row in GetTable("ChangeObject").Rows)
+                if (Equals(row["strClientID"], clientID) && !(bool)row["bitPrepared"] && (DateTime)row["datChanged"] >= from)
+                {
+                    row["bitPrepared"] = true;
+                    if ((DateTime)row["datChanged"] > last)
+                        last = (DateTime)row["datChanged"];
+                }
+            DataTable result = new DataTable();
+            result.Columns.Add("datLastModified", typeof(DateTime));
+            result.Rows.Add(last == DateTime.MinValue ? DateTime.Now : last);
+            return result;
+        }
+
+        /// <summary>
+        /// Gives the exchange the change objects not yet taken (changed since the date) and notes its start in EXCH_Exchange.
+        /// </summary>
+        private int PrepareChangeObjectsForExchange(string exchangeID, DateTime from)
+        {
+            int count = 0;
+            foreach (DataRow row in GetTable("ChangeObject").Rows)
+                if (row.IsNull("strExchangeID") && (DateTime)row["datChanged"] >= from)
+                {
+                    row["strExchangeID"] = exchangeID;
+                    count++;
+                }
+            DataTable exchanges = GetTable("EXCH_Exchange");
+            DataRow exchange = exchanges.Rows.Cast<DataRow>().FirstOrDefault(r => Equals(r["strExchangeID"], exchangeID)) ?? exchanges.Rows.Add(exchangeID);
+            exchange["datDateTime"] = DateTime.Now;
+            return count;
         }
 
         static readonly string[] ImportErrorColumns = { "strExternalID", "intISObjectType", "importstate", "strError", "strErrorDescription", "strAction", "ProtocolIdentity" };

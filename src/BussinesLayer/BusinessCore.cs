@@ -330,7 +330,28 @@ namespace Quaretix.InShop.BusinessLayer
             _CollectionStore.Clear();
         }
 
-        public void ClearColumnMappingTable() { throw new NotImplementedException(); }
+        private readonly Dictionary<string, DataColumn> _ColumnMapping = new Dictionary<string, DataColumn>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// The column of the ISObject table that a constraint or property name maps to, kept in the column mapping table.
+        /// </summary>
+        internal DataColumn MapColumn(string name)
+        {
+            DataColumn column;
+            if (!_ColumnMapping.TryGetValue(name, out column))
+            {
+                column = ObjectTable.Columns[name];
+                if (column == null)
+                    throw new ArgumentException("Invalid column name '" + name + "'.");
+                _ColumnMapping[name] = column;
+            }
+            return column;
+        }
+
+        public void ClearColumnMappingTable()
+        {
+            _ColumnMapping.Clear();
+        }
 
         #endregion
 
@@ -462,7 +483,7 @@ namespace Quaretix.InShop.BusinessLayer
             {
                 DataTable table = core.DBEngineMod.Data.Tables["ChangeObject"];
                 foreach (ChangeObjectInfo change in changes)
-                    table.Rows.Add(null, change.IDISObject, change.IDISObjectType, change.UniqueID, (int)change.Action, change.Date, core.ClientID);
+                    table.Rows.Add(null, change.IDISObject, change.IDISObjectType, change.UniqueID, (int)change.Action, change.Date, core.ClientID, null, false);
             }
         }
 
@@ -482,8 +503,27 @@ namespace Quaretix.InShop.BusinessLayer
             return result;
         }
 
-        public bool readSVRGarbageBool(string name, bool defaultValue) { throw new NotImplementedException(); }
-        public void writeSVRGarbage(string name, object value) { throw new NotImplementedException(); }
+        /// <summary>
+        /// A flag of the server's own settings (the SVRGarbage table), the default where it has none.
+        /// </summary>
+        public bool readSVRGarbageBool(string name, bool defaultValue)
+        {
+            lock (DBEngineMod.SyncRoot)
+            {
+                DataRow row = DBEngineMod.Data.Tables["SVRGarbage"].Rows.Find(name);
+                return row == null ? defaultValue : Misc.General.StaticFunctions.BoolFromString(row["strValue"] as string, defaultValue);
+            }
+        }
+
+        public void writeSVRGarbage(string name, object value)
+        {
+            lock (DBEngineMod.SyncRoot)
+            {
+                DataTable table = DBEngineMod.Data.Tables["SVRGarbage"];
+                DataRow row = table.Rows.Find(name) ?? table.Rows.Add(name);
+                row["strValue"] = Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
+            }
+        }
 
         #region tracer
 

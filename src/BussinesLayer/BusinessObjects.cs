@@ -821,8 +821,13 @@ namespace Quaretix.InShop.BusinessLayer
     /// <summary>
     /// A level of the catalogue tree; the levels without a parent are departments, and the shop keeps at least one.
     /// </summary>
-    public class Level : ISObjectBase
+    public class Level : ISObjectBase, IConditionalTemplatePrecomileObject
     {
+        /// <summary>
+        /// The shop's templates show the level tree: a level written to an export needs them precompiled.
+        /// </summary>
+        public bool TemplatePrecompileRequired { get { return true; } }
+
         protected override void ValidateDelete()
         {
             if (GetPropertyText("PARENT") == null && FindOther("PARENT", null) == null)

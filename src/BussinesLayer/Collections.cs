@@ -35,6 +35,11 @@ namespace Quaretix.InShop.BusinessLayer
         public int PageSize { get; set; }
 
         /// <summary>
+        /// The collection holds the deleted objects too.
+        /// </summary>
+        public bool IncludeDeleted { get; set; }
+
+        /// <summary>
         /// The text of the query the collection ran.
         /// </summary>
         public string UsedQuery { get; private set; }
@@ -43,10 +48,19 @@ namespace Quaretix.InShop.BusinessLayer
         {
             if (_IDs != null)
                 return;
+            if (DynamicSql.InStrArgs != null && DynamicSql.InStrArgs.Length == 0)
+                throw new Misc.Exceptions.ESQLQueryForCollectionNotFound(_Type.Name + " with an empty list of unique IDs");
             List<FilterValue> filters = ((FilterBindOperator)DynamicSql.FilterRoot).Values;
-            StringBuilder query = new StringBuilder("SELECT * FROM ISObject WHERE intIDISObjectType = " + _Type.ID + " AND bitIsDeleted = 0");
+            StringBuilder query = new StringBuilder("SELECT * FROM ISObject WHERE intIDISObjectType = " + _Type.ID);
+            if (!IncludeDeleted)
+                query.Append(" AND bitIsDeleted = 0");
             foreach (FilterValue filter in filters)
                 query.AppendFormat(CultureInfo.InvariantCulture, " AND [{0}] {1} '{2}'", filter.Constraint.Column, filter.CompareOperator, filter.Value);
+            foreach (KeyValuePair<string, bool> condition in _BoolConditions)
+                query.AppendFormat(" AND ISNULL([{0}], 0) = {1}", condition.Key, condition.Value ? 1 : 0);
+            DateTime limit = _Core.LimitExportTo;
+            if (limit != DateTime.MinValue)
+                query.AppendFormat(CultureInfo.InvariantCulture, " AND datChangedOn <= '{0:s}'", limit);
             if (DynamicSql.InStrArgs != null)
                 query.Append(" AND strUniqueID IN ('" + string.Join("', '", DynamicSql.InStrArgs) + "')");
             if (PageSize > 0)
@@ -55,10 +69,13 @@ namespace Quaretix.InShop.BusinessLayer
             HashSet<string> uids = DynamicSql.InStrArgs == null ? null : new HashSet<string>(DynamicSql.InStrArgs, StringComparer.OrdinalIgnoreCase);
             lock (_Core.DBEngineMod.SyncRoot)
             {
+                DataColumn changedOn = _Core.MapColumn("datChangedOn");
                 _IDs = _Core.ObjectTable.Rows.Cast<DataRow>()
-                    .Where(r => (int)r["intIDISObjectType"] == _Type.ID && !(bool)r["bitIsDeleted"]
+                    .Where(r => (int)r["intIDISObjectType"] == _Type.ID && (IncludeDeleted || !(bool)r["bitIsDeleted"])
                         && (uids == null || uids.Contains((string)r["strUniqueID"]))
-                        && filters.All(f => Matches(r[f.Constraint.Column], f)))
+                        && (limit == DateTime.MinValue || (DateTime)r[changedOn] <= limit)
+                        && filters.All(f => Matches(r[_Core.MapColumn(f.Constraint.Column)], f))
+                        && _BoolConditions.All(c => Misc.General.StaticFunctions.BoolFromString(r[_Core.MapColumn(c.Key)] as string) == c.Value))
                     .Select(r => (int)r["intIDISObject"]).ToList();
             }
         }
@@ -147,9 +164,14 @@ namespace Quaretix.InShop.BusinessLayer
             _Loaded.Remove(index);
         }
 
+        private readonly Dictionary<string, bool> _BoolConditions = new Dictionary<string, bool>();
+
+        /// <summary>
+        /// Holds only the objects whose boolean constraint has the value, an empty one counting as false.
+        /// </summary>
         public void setBoolFilterConditionNullable(string constraint, bool value)
         {
-            throw new NotImplementedException();
+            _BoolConditions[_Core.Config.GetConstraint(constraint).Column] = value;
         }
     }
 

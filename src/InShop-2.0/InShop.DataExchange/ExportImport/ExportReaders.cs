@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using System.Xml;
 using Quaretix.InShop.BusinessLayer;
 using Quaretix.InShop.BusinessLayer.DataExchangeConfig;
@@ -9,20 +10,36 @@ using Quaretix.InShop.Misc.General;
 namespace Quaretix.InShop.DataExchange
 {
     /// <summary>
-    /// The objects of a type saved since a date (deleted ones too).
+    /// The objects of a type saved since a date, the deleted ones too.
     /// </summary>
     public class ChangeReader : AllItemsReader
     {
+        private readonly DateTime _From;
+
         public ChangeReader(ExchConfig config, BusinessCore core, DateTime from, int ISObjectType, List<DefaultProps> props)
             : base(ISObjectType, config, core, props)
         {
-            throw new NotImplementedException();
+            _From = from;
         }
 
         public ChangeReader(BusinessCore core, DateTime from, int ISObjectType, List<DefaultProps> props)
             : base(ISObjectType, core, props)
         {
-            throw new NotImplementedException();
+            _From = from;
+        }
+
+        protected override void PrepareObjects()
+        {
+            base.PrepareObjects();
+            _Objects.IncludeDeleted = true;
+            FilterValue changed = ((FilterBindOperator)_Objects.DynamicSql.FilterRoot).AddFilterValue(_BusinessCore.Config.GetConstraint("DateChanged"));
+            changed.CompareOperator = EnumCompareOperator.GreaterThanOrEqual;
+            changed.Value = _From;
+        }
+
+        protected override async Task PrepareObjectsAsync()
+        {
+            PrepareObjects();
         }
     }
 
@@ -31,16 +48,29 @@ namespace Quaretix.InShop.DataExchange
     /// </summary>
     public class SelectedReader : AllItemsReader
     {
+        private readonly string[] _UniqueIDs;
+
         public SelectedReader(ExchConfig config, BusinessCore core, string[] uids, int ISObjectType, List<DefaultProps> props)
             : base(ISObjectType, config, core, props)
         {
-            throw new NotImplementedException();
+            _UniqueIDs = uids;
         }
 
         public SelectedReader(BusinessCore core, string[] uids, int ISObjectType, List<DefaultProps> props)
             : base(ISObjectType, core, props)
         {
-            throw new NotImplementedException();
+            _UniqueIDs = uids;
+        }
+
+        protected override void PrepareObjects()
+        {
+            base.PrepareObjects();
+            _Objects.DynamicSql.InStrArgs = _UniqueIDs;
+        }
+
+        protected override async Task PrepareObjectsAsync()
+        {
+            PrepareObjects();
         }
     }
 
