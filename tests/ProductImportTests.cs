@@ -227,15 +227,16 @@ namespace Quaretix.InShop.DataExchange.Tests
         [Fact]
         public void LastDepartmentAndCategorizationAreDeletedOnlyAfterTheirReplacementsAreAdded()
         {
-            _shop.Add("Level", "L1", "NAME", "Old");
-            _shop.Add("Level", "L2", "NAME", "New");
+            _shop.Add("Level", "R", "NAME", "Root");
+            _shop.Add("Level", "L1", "NAME", "Old", "PARENT", "R");
+            _shop.Add("Level", "L2", "NAME", "New", "PARENT", "R");
             _shop.Add("Product", "P1", "CATALOGUENUMBER", "A");
             _shop.Add("Categorization", "C1", "PRODUCT", "P1", "LEVEL", "L1");
             _shop.Importer(_shop.File("Mode=\"all\"", "<CATEGORIZATION UniqueID=\"C2\"><PRODUCT UniqueID=\"P1\"/><LEVEL UniqueID=\"L2\"/></CATEGORIZATION>"), "Categorizations").Import("CATEGORIZATION");
-            _shop.Importer(_shop.File("Mode=\"all\"", "<LEVEL UniqueID=\"L3\"><NAME>Third</NAME></LEVEL>"), "Levels").Import("LEVEL");
+            _shop.Importer(_shop.File("Mode=\"all\"", "<LEVEL UniqueID=\"R\"><NAME>Root</NAME></LEVEL>", "<LEVEL UniqueID=\"L3\"><NAME>Third</NAME><PARENT UniqueID=\"R\"/></LEVEL>"), "Levels").Import("LEVEL");
 
             Assert.Equal(new[] { "C2" }, _shop.UniqueIDs("Categorization"));
-            Assert.Equal(new[] { "L3" }, _shop.UniqueIDs("Level"));
+            Assert.Equal(new[] { "L3", "R" }, _shop.UniqueIDs("Level"));
             Assert.Empty(ErrorIdentities());
         }
 

@@ -51,6 +51,8 @@ namespace Quaretix.InShop.BusinessLayer
             UserSession = new UserSession();
             ChangeObjects = new List<ChangeObjectInfo>();
             MasterExchangeModes = new List<EnumMasterMode>();
+            PriceModule = new PriceModule();
+            FriendlyUrlManager = new FriendlyUrlManager(this);
             if (config != null)
                 db.EnsureObjectColumns(config.PropertyNames);
         }
@@ -113,11 +115,31 @@ namespace Quaretix.InShop.BusinessLayer
         public string DomainForSEO { get; set; }
         public string SchemeForSeo { get; set; }
         public Country DefaultCountry { get; set; }
-        public PriceModule PriceModule { get { throw new NotImplementedException(); } }
-        public FriendlyUrlManager FriendlyUrlManager { get { throw new NotImplementedException(); } }
+        public PriceModule PriceModule { get; private set; }
+        public FriendlyUrlManager FriendlyUrlManager { get; private set; }
 
-        public static bool IsXmlExportCancelling() { throw new NotImplementedException(); }
-        public static void SetXmlExportCancelled() { throw new NotImplementedException(); }
+        private static bool _XmlExportCancelling;
+
+        /// <summary>
+        /// Asks the running XML exports of this process to stop.
+        /// </summary>
+        public static void CancelXmlExport()
+        {
+            _XmlExportCancelling = true;
+        }
+
+        public static bool IsXmlExportCancelling()
+        {
+            return _XmlExportCancelling;
+        }
+
+        /// <summary>
+        /// An XML export stopped as it was asked: the request is done.
+        /// </summary>
+        public static void SetXmlExportCancelled()
+        {
+            _XmlExportCancelling = false;
+        }
 
         #region objects
 
@@ -441,8 +463,21 @@ namespace Quaretix.InShop.BusinessLayer
 
         #endregion
 
-        public Country GetCountry(string code) { throw new NotImplementedException(); }
-        public Level GetLevelRoot() { throw new NotImplementedException(); }
+        /// <summary>
+        /// The country of the code, null where the shop has none.
+        /// </summary>
+        public Country GetCountry(string code)
+        {
+            return (Country)Lookup(GetTypeDef(typeof(Country)), "CODE", code);
+        }
+
+        /// <summary>
+        /// The root of the level tree: the level without a parent.
+        /// </summary>
+        public Level GetLevelRoot()
+        {
+            return (Level)FindObjects(GetTypeDef(typeof(Level)), r => r.IsNull("PARENT")).FirstOrDefault();
+        }
 
         #region change objects
 
@@ -615,9 +650,46 @@ namespace Quaretix.InShop.BusinessLayer
         public Country TargetCountry { get; set; }
     }
 
+    /// <summary>
+    /// The shop's domains (objects of the Domain type: NAME, TARGETDOMAIN where it redirects, HTTPS).
+    /// </summary>
     public class FriendlyUrlManager
     {
-        public string GetTargetDomain(string url) { throw new NotImplementedException(); }
-        public bool IsRequiredHTTPS(string domain) { throw new NotImplementedException(); }
+        private readonly BusinessCore _Core;
+
+        internal FriendlyUrlManager(BusinessCore core)
+        {
+            _Core = core;
+        }
+
+        private ISObjectBase FindDomain(string name)
+        {
+            ObjectTypeDef def = _Core.Config.GetObjectType("Domain");
+            return (ISObjectBase)_Core.FindObjects(def, r => string.Equals(r["NAME"] as string, name, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(r["TARGETDOMAIN"] as string, name, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+        }
+
+        /// <summary>
+        /// The domain that the URL's domain redirects to, null where it does not.
+        /// </summary>
+        public string GetTargetDomain(string url)
+        {
+            ISObjectBase domain = FindDomain(new Uri(url).Host);
+            return domain == null ? null : domain.GetPropertyText("TARGETDOMAIN");
+        }
+
+        public bool IsRequiredHTTPS(string domain)
+        {
+            ISObjectBase found = FindDomain(domain);
+            return found != null && Misc.General.StaticFunctions.BoolFromString(found.GetPropertyText("HTTPS"));
+        }
+
+        /// <summary>
+        /// The names of the shop's domains.
+        /// </summary>
+        public List<string> GetDomains()
+        {
+            return _Core.FindObjects(_Core.Config.GetObjectType("Domain"), r => true).Select(d => d.GetPropertyText("NAME")).ToList();
+        }
     }
 }

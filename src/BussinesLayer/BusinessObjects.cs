@@ -819,7 +819,8 @@ namespace Quaretix.InShop.BusinessLayer
     }
 
     /// <summary>
-    /// A level of the catalogue tree; the levels without a parent are departments, and the shop keeps at least one.
+    /// A level of the catalogue tree: the root level (without a parent), the departments under it (the shop keeps
+    /// at least one) and their categories.
     /// </summary>
     public class Level : ISObjectBase, IConditionalTemplatePrecomileObject
     {
@@ -828,9 +829,28 @@ namespace Quaretix.InShop.BusinessLayer
         /// </summary>
         public bool TemplatePrecompileRequired { get { return true; } }
 
+        /// <summary>
+        /// The department the level is in (itself for a department), null for the root.
+        /// </summary>
+        public Level Department
+        {
+            get
+            {
+                Level parent = Parent;
+                if (parent == null)
+                    return null;
+                return parent.Parent == null ? this : parent.Department;
+            }
+        }
+
+        public Level Parent
+        {
+            get { return GetPropertyText("PARENT") == null ? null : (Level)Core.GetISObjectByExternalID(typeof(Level), GetPropertyText("PARENT"), false); }
+        }
+
         protected override void ValidateDelete()
         {
-            if (GetPropertyText("PARENT") == null && FindOther("PARENT", null) == null)
+            if (Department == this && FindOther("PARENT", GetPropertyText("PARENT")) == null)
                 throw new InvalidOperationException("EDELETELASTDEPARTMENT: " + UniqueID + " is the last department.");
         }
     }
@@ -839,7 +859,10 @@ namespace Quaretix.InShop.BusinessLayer
     public class Currency : ISObjectBase { }
     public class PriceList : ISObjectBase { }
     public class Property : ISObjectBase { }
-    public class Country : ISObjectBase { }
+    public class Country : ISObjectBase
+    {
+        public string Code { get { return GetPropertyText("CODE"); } }
+    }
 
     public class OrderMissingException : Exception
     {
