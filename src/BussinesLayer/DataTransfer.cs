@@ -72,12 +72,14 @@ namespace Quaretix.InShop.DataTransfer
         public int FailedDeleteCount { get; private set; }
 
         /// <summary>
-        /// Starts the counts of a new action: the child counter's from zero.
+        /// Starts the counts of a new action: the child counter's from zero (in place: the import holds it).
         /// </summary>
         public void ResetCurrent()
         {
-            if (ChildCounter != null)
-                ChildCounter = new RecordCounts();
+            RecordCounts c = ChildCounter;
+            if (c != null)
+                c.NewCount = c.AddedCount = c.EditedCount = c.UnchangedCount = c.DeletedCount = c.ClearedCount = c.ExistingCount
+                    = c.IgnoredNewCount = c.IgnoredEditingCount = c.IgnoredDeletingCount = c.FailedAddCount = c.FailedEditCount = c.FailedDeleteCount = 0;
         }
 
         void Inc(Action<RecordCounts> inc)
