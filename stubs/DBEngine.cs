@@ -25,10 +25,7 @@ namespace Quaretix.InShop.BusinessLayer
         {
             _Data = new DataSet("InShop");
             DataTable objects = _Data.Tables.Add("ISObject");
-            DataColumn id = objects.Columns.Add("intIDISObject", typeof(int));
-            id.AutoIncrement = true;
-            id.AutoIncrementSeed = 1;
-            objects.PrimaryKey = new[] { id };
+            objects.PrimaryKey = new[] { AddIdentity(objects, "intIDISObject") };
             objects.Columns.Add("intIDISObjectType", typeof(int));
             objects.Columns.Add("strUniqueID", typeof(string));
             objects.Columns.Add("strExternalID", typeof(string));
@@ -50,9 +47,7 @@ namespace Quaretix.InShop.BusinessLayer
             stock.Columns.Add("strIDES2", typeof(string));
             stock.Columns.Add("datChanged", typeof(DateTime));
             DataTable changes = _Data.Tables.Add("ChangeObject");
-            DataColumn changeID = changes.Columns.Add("intIDChangeObject", typeof(int));
-            changeID.AutoIncrement = true;
-            changeID.AutoIncrementSeed = 1;
+            AddIdentity(changes, "intIDChangeObject");
             changes.Columns.Add("intIDISObject", typeof(int));
             changes.Columns.Add("intIDISObjectType", typeof(int));
             changes.Columns.Add("strUniqueID", typeof(string));
@@ -68,6 +63,17 @@ namespace Quaretix.InShop.BusinessLayer
             DataTable garbage = _Data.Tables.Add("SVRGarbage");
             garbage.PrimaryKey = new[] { garbage.Columns.Add("strName", typeof(string)) };
             garbage.Columns.Add("strValue", typeof(string));
+        }
+
+        /// <summary>
+        /// An int column numbered from 1, as an identity column.
+        /// </summary>
+        private static DataColumn AddIdentity(DataTable table, string name)
+        {
+            DataColumn column = table.Columns.Add(name, typeof(int));
+            column.AutoIncrement = true;
+            column.AutoIncrementSeed = 1;
+            return column;
         }
 
         private DBEngine(DataSet data)
@@ -307,9 +313,7 @@ namespace Quaretix.InShop.BusinessLayer
             if (_Data.Tables.Contains(tableName))
                 _Data.Tables.Remove(tableName);
             DataTable table = _Data.Tables.Add(tableName);
-            DataColumn id = table.Columns.Add("intID", typeof(int));
-            id.AutoIncrement = true;
-            id.AutoIncrementSeed = 1;
+            AddIdentity(table, "intID");
             foreach (string column in ImportErrorColumns)
                 table.Columns.Add(column, column.StartsWith("int") || column == "importstate" ? typeof(int) : typeof(string));
             return -1;

@@ -59,7 +59,6 @@ namespace Quaretix.InShop.BusinessLayer
         internal ObjectTypeDef Def { get; private set; }
         public int PrimaryKey { get { return Def.ID; } }
         public int IDISObjectType { get { return Def.ID; } }
-        public string Name { get { return Def.Name; } }
     }
 
     /// <summary>
