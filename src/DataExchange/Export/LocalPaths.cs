@@ -119,7 +119,7 @@ namespace Quaretix.InShop.DataExchange
         
         if (param.Contains("=")) { // /name=value
           string[] pair = param.Split('=');
-          string name = pair[0];
+          string name = pair[0].TrimStart('/', '-');
           string value = pair[1];
           if (name.ToLower() == aName.ToLower()) return value;
         }
