@@ -58,7 +58,11 @@ namespace Quaretix.InShop.DataExchange.Tests
             Assert.Equal("Table \u010derven\u00fd", second.SelectSingleNode("NAME").InnerText);
             Assert.Equal("S1", holder.getNode(0).SelectSingleNode("STOREROOM").Attributes["UniqueID"].Value);
             Assert.Equal("P3", holder.getNode(2).Attributes["UniqueID"].Value);
-            Assert.Equal(new[] { "P1", "P2", "P3" }, holder.RecordNodes.Cast<XmlNode>().Select(n => n.Attributes["UniqueID"].Value));
+            XmlNodeList records = holder.RecordNodes;
+            Assert.Equal(new[] { "P1", "P2", "P3" }, records.Cast<XmlNode>().Select(n => n.Attributes["UniqueID"].Value));
+            Assert.Equal(3, records.Count);
+            Assert.Equal(new[] { "P1", "P2", "P3" }, records.Cast<XmlNode>().Select(n => n.Attributes["UniqueID"].Value));
+            Assert.Equal(3, holder.RootNode.ChildNodes.Count);
 
             holder.releaseNode(0);
             Assert.Null(holder.getNode(0));
@@ -73,6 +77,8 @@ namespace Quaretix.InShop.DataExchange.Tests
             string file = WriteFile("server" + Guid.NewGuid().ToString("N") + ".xml");
             XmlDocumentHolder holder = new XmlDocumentHolder(file, true, true);
             await holder.LoadAsync(file);
+            Assert.Equal("all", ((XmlElement)holder.RootNode).GetAttribute("mode"));
+            Assert.Equal(3, holder.RootNode.ChildNodes.Count);
 
             Assert.Single(TempFiles(_dir, file), f => f != file);
             Assert.Equal(3, (await holder.GetRecordNodesAsync()).Count);

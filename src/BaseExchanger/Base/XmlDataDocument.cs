@@ -376,6 +376,7 @@ namespace Quaretix.InShop.DataExchange
 				base.Load(filename);
 			} else {
 				_document.Load(filename);
+				_rootNode = _document.DocumentElement;
 			}
 		}
 
@@ -391,6 +392,7 @@ namespace Quaretix.InShop.DataExchange
                     await ((IAsyncXmlDocumentReader)_document).LoadAsync(filename);
                 else
                     _document.Load(filename);
+                _rootNode = _document.DocumentElement;
             }
         }
 
@@ -519,7 +521,7 @@ namespace Quaretix.InShop.DataExchange
 
 		public override IEnumerator GetEnumerator()
 		{
-			return this;
+			return new MyXmlNodeList(_doc, _items);
 		}
 
 		public override int Count
