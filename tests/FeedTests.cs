@@ -30,6 +30,7 @@ namespace Quaretix.InShop.DataExchange.Tests
             _shop.Add("Currency", "CZK", "CODE", "CZK");
             _shop.Add("Country", "CZ", "CODE", "CZ");
             _shop.Add("Country", "SK", "CODE", "SK");
+            _shop.Add("Domain", "DW", "NAME", "www.a.cz", "TARGETDOMAIN", "a.cz");
             _shop.Add("Domain", "DA", "NAME", "a.cz", "HTTPS", "1");
             _shop.Add("Domain", "DB", "NAME", "b.cz");
             _template = Path.Combine(_shop.Dir, "feed.xsl");
@@ -110,6 +111,7 @@ namespace Quaretix.InShop.DataExchange.Tests
             Assert.Contains("<ITEM>Chair|https://a.cz/P1</ITEM>", Output(item.OutputFile + "_a.cz.xml"));
             Assert.Contains("domain=\"b.cz\"", Output(item.OutputFile + "_b.cz.xml"));
             Assert.Contains("<ITEM>Chair|http://b.cz/P1</ITEM>", Output(item.OutputFile + "_b.cz.xml"));
+            Assert.Contains("<ITEM>Chair|https://a.cz/P1</ITEM>", Output(item.OutputFile + "_www.a.cz.xml"));
             Assert.Equal(EnumFinishState.SKIPPED, status.FindDomainStatus("b.cz").Phases.Single(p => p.Phase == ExportPhase.ExportData).Result);
         }
 

@@ -153,6 +153,20 @@ namespace Quaretix.InShop.DataExchange.Tests
         }
 
         [Fact]
+        public void StoredProductFromAnotherStoreroomGetsThatStoreroomsAmountBesideItsOwn()
+        {
+            _shop.Add("Product", "P1", "CATALOGUENUMBER", "A", "STOREROOM", "S1", "AMOUNTINSTORE", "5");
+            Importer importer = _shop.Importer(_shop.File("Mode=\"bind\"", P("P1", "A", "S2", "3")), "Products");
+            importer.AllowDuplicateCatalogueNumberFromDifferentStorerooms = true;
+
+            Assert.Equal(EnumFinishState.SUCCESS, importer.Import("PRODUCT"));
+
+            Product p1 = Product("P1");
+            Assert.Equal(8, p1.AmountInStore);
+            Assert.Equal(new[] { "S1:5", "S2:3" }, p1.ProductInStorerooms.Items.Select(i => i.StoreroomUniqueID + ":" + i.Amount).OrderBy(s => s));
+        }
+
+        [Fact]
         public void DuplicateFromTheMainStoreroomClonesItsValuesOntoTheStoredProduct()
         {
             _shop.Add("Product", "P1", "CATALOGUENUMBER", "A", "STOREROOM", "S2", "AMOUNTINSTORE", "5", "NAME", "Old");
@@ -189,6 +203,10 @@ namespace Quaretix.InShop.DataExchange.Tests
             importer.Import("PRODUCT");
 
             Assert.Equal(new[] { "/data/pictures/a.jpg", "/data/pictures/b.png" }, importer.PicturesInfos.Select(p => p.Path));
+            Product p1 = Product("P1");
+            p1.ReUpdateFilePaths("/data/saved");
+            p1.Save();
+            Assert.Equal(new[] { "/data/saved/a.jpg", "/data/saved/b.png" }, Product("P1").GetPictureInfos().Select(p => p.Path));
         }
 
         [Theory]

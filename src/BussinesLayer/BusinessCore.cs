@@ -665,8 +665,7 @@ namespace Quaretix.InShop.BusinessLayer
         private ISObjectBase FindDomain(string name)
         {
             ObjectTypeDef def = _Core.Config.GetObjectType("Domain");
-            return (ISObjectBase)_Core.FindObjects(def, r => string.Equals(r["NAME"] as string, name, StringComparison.OrdinalIgnoreCase)
-                || string.Equals(r["TARGETDOMAIN"] as string, name, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+            return (ISObjectBase)_Core.FindObjects(def, r => string.Equals(r["NAME"] as string, name, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
         }
 
         /// <summary>

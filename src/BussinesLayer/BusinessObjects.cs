@@ -439,7 +439,11 @@ namespace Quaretix.InShop.BusinessLayer
         public void ReUpdateFilePaths(string directory)
         {
             foreach (PictureInfo picture in GetPictureInfos())
-                picture.Path = System.IO.Path.Combine(directory, System.IO.Path.GetFileName(picture.Path));
+            {
+                string path = System.IO.Path.Combine(directory, System.IO.Path.GetFileName(picture.Path));
+                _Dirty |= picture.Path != path;
+                picture.Path = path;
+            }
         }
     }
 
@@ -629,8 +633,11 @@ namespace Quaretix.InShop.BusinessLayer
         {
             set
             {
+                bool keepCollection = ProductInStoreroomsFromAllItemsDisabled;
+                ProductInStoreroomsFromAllItemsDisabled = true;
                 AddNewStoreroom(value).Amount = AmountInStore;
                 AmountInStore = ProductInStorerooms.GetSumAmount() ?? 0;
+                ProductInStoreroomsFromAllItemsDisabled = keepCollection;
             }
         }
 
