@@ -38,9 +38,9 @@ namespace Quaretix.InShop.DataExchange
                 if (!System.IO.Directory.Exists(tempDir)) System.IO.Directory.CreateDirectory(tempDir);
             }          
 
-            var tempFnNoExt = System.IO.Path.GetFileNameWithoutExtension(FileName);
-            tempFnNoExt += DateTime.Now.ToString("yyyyMMddhhmmss") + ".xml";
-			fileName = System.IO.Path.Combine(tempDir, tempFnNoExt);
+            var tempFileName = System.IO.Path.GetFileNameWithoutExtension(FileName);
+            tempFileName += DateTime.Now.ToString("yyyyMMddhhmmss") + ".xml";
+			fileName = System.IO.Path.Combine(tempDir, tempFileName);
 			if (System.IO.File.Exists(fileName)) System.IO.File.Delete(fileName);
 			
 			if (!ServerMode) CreateAndOpenFile(false); 
@@ -189,14 +189,12 @@ namespace Quaretix.InShop.DataExchange
                 {
 					if (!(index + i < this.Count)) { break; }
                     FilePosition position = this[index + i];
-                    if (position == null) { break; }
                     if (position == null || position.Source != null) { break; }
 
                     if (prevPosition == -1) fs.Position = position.StartIndex;
                     else if (prevPosition != position.StartIndex) { _batchDisabled = true; break; }
 
-                    int len = (int)(position.FinishIndex - position.StartIndex);
-                    var length = len;
+                    int length = (int)(position.FinishIndex - position.StartIndex);
 
                     byte[] bytes = myBuffer;
                     if (length > myBuffer.Length) bytes = new byte[length];
@@ -229,14 +227,12 @@ namespace Quaretix.InShop.DataExchange
 				{
 					if (!(index + i < this.Count)) { break; }
 					FilePosition position = this[index + i];
-					if (position == null) { break; }
 					if (position == null || position.Source != null) { break; }
 
 					if (prevPosition == -1) fs.Position = position.StartIndex;
 					else if (prevPosition != position.StartIndex) { _batchDisabled = true; break; }
 
-					int len = (int)(position.FinishIndex - position.StartIndex);
-					var length = len;
+					int length = (int)(position.FinishIndex - position.StartIndex);
 
 					byte[] bytes = myBuffer;
 					if (length > myBuffer.Length) bytes = new byte[length];
@@ -744,8 +740,7 @@ namespace Quaretix.InShop.DataExchange
 		XmlNodeList getRecordNodes()
 		{
 
-			XmlNodeList result = new MyXmlNodeList(this.OwnerDocument, _nodes);
-			return result;
+			return new MyXmlNodeList(this.OwnerDocument, _nodes);
 		}
 
 		XmlElement createEmptyElement(string name, Dictionary<string, XmlAttribute> attrs)
@@ -941,8 +936,7 @@ namespace Quaretix.InShop.DataExchange
 			string xml = _nodes.getString(index);
 			if (xml != null)
 			{
-				XmlNode parent = (XmlInshopElement.getNode(xml, this));
-				return parent;
+				return XmlInshopElement.getNode(xml, this);
 			}
 			else return null;
 		}
@@ -952,8 +946,7 @@ namespace Quaretix.InShop.DataExchange
 			string xml = await _nodes.getStringAsync(index);
 			if (xml != null)
 			{
-				XmlNode parent = (XmlInshopElement.getNode(xml, this));
-				return parent;
+				return XmlInshopElement.getNode(xml, this);
 			}
 			return null;
 		}

@@ -110,7 +110,7 @@ namespace Quaretix.InShop.DataExchange {
 			_BatchCollection.DynamicSql.InStrArgs = uidsInBatch.ToArray();
 
 			for (int i = 0; i < await _BatchCollection.GetCountAsync(); i++) {
-				ISObjectBase obj = await ((System.Threading.Tasks.Task<object>)_BatchCollection.GetObjectAsync(i)) as ISObjectBase;
+				ISObjectBase obj = await _BatchCollection.GetObjectAsync(i) as ISObjectBase;
 				string uid = obj.UniqueID;
 				int indexInFullCollection = indexByUIDTable[uid];
 				_objects[indexInFullCollection] = obj;

@@ -48,15 +48,15 @@ namespace Quaretix.InShop.DataExchange {
     public override async System.Threading.Tasks.Task<XmlNode> GetNodeAsync()
     {
     XmlNode xmlNode = null;
-    if (_nodeIndexes.Count > 0) xmlNode = await _doc.getNodeAsync(_nodeIndexes[0]) as XmlNode;
+    if (_nodeIndexes.Count > 0) xmlNode = await _doc.getNodeAsync(_nodeIndexes[0]);
     // add other nodes if they exist
     for (int x = 1; x < _nodeIndexes.Count; x++)
     {
         XmlNode binaryNode = await _doc.getNodeAsync(x);
         foreach (XmlNode importedNode in binaryNode)
         {
-            System.Xml.XmlNode childNode1 = importedNode.CloneNode(true);
-            binaryNode.AppendChild(childNode1);
+            System.Xml.XmlNode childNode = importedNode.CloneNode(true);
+            binaryNode.AppendChild(childNode);
         }
     }
     return xmlNode;
