@@ -141,11 +141,7 @@ namespace Quaretix.InShop.DataExchange
                               new SqlParameter("@strExchangeID", ExchangeID),
                               new SqlParameter("@intNestID", _BusinessCore.UserSession.UserNest.IDNest)
                     };
-                DateTime started = DateTime.Now;
                 _BusinessCore.DBEngineMod.ExecuteNonQuery(System.Data.CommandType.StoredProcedure, "sp_prepare_changeobjects_server", ps);
-                if ((DateTime.Now - started).TotalSeconds > 1)
-                {
-                }
 
             }
             else
@@ -307,13 +303,13 @@ namespace Quaretix.InShop.DataExchange
 
             if (isty == null)
             {
-                object kolekce = _BusinessCore.Config.Collections[ISObjectTypeConfig.ToUpper()];
+                object collection = _BusinessCore.Config.Collections[ISObjectTypeConfig.ToUpper()];
 
-                if (kolekce == null)
+                if (collection == null)
                     throw new EISObjectTypeNotExists(ISObjectTypeConfig);
 
-                BusinessCollectionConfig kon = kolekce as BusinessCollectionConfig;
-                className = kon.ItemType;
+                BusinessCollectionConfig collectionConfig = collection as BusinessCollectionConfig;
+                className = collectionConfig.ItemType;
                 special = true;
             }
 
@@ -398,15 +394,15 @@ namespace Quaretix.InShop.DataExchange
 			}
 		}
 
-		bool _IsertedMode;
+		bool _InsertedMode;
 
 		/// <summary>
 		/// Restricts the export to newly added or changed items.
 		/// </summary>
 		public bool InsertedMode
 		{
-			get { return _IsertedMode; }
-			set { _IsertedMode = value; }
+			get { return _InsertedMode; }
+			set { _InsertedMode = value; }
 		}
 
 		private bool CheckInsertedMode(BaseBusinessObject bO)

@@ -78,10 +78,10 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
                     {
                         try
                         {
-                            Country overrideErrorCountry = core.GetCountry(item.VATCountryCode);
-                            if (overrideErrorCountry != null)
+                            Country vatCountry = core.GetCountry(item.VATCountryCode);
+                            if (vatCountry != null)
                             {
-                                core.DefaultCountry = overrideErrorCountry;
+                                core.DefaultCountry = vatCountry;
                             }
                         }
                         catch (Exception) {; }
@@ -109,7 +109,7 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
                     if (!string.IsNullOrEmpty(domainNameForOutput))
                     {
                         string targetDomain = core.FriendlyUrlManager.GetTargetDomain("http://" + domainNameForOutput);
-                        if (!string.IsNullOrEmpty(targetDomain) && targetDomain != null)
+                        if (!string.IsNullOrEmpty(targetDomain))
                             domainNameForOutput = targetDomain;
                     }
 
@@ -142,7 +142,7 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
 
                     SettingItem prevSetting = null;
                     // Find if some another domain (not full domain) can be exported using its exported data
-                    ExportedFile exportedFile = _exportedFiles.Find(exportedFile1 => exportedFile1.IsEqualContext(item, currentContext));
+                    ExportedFile exportedFile = _exportedFiles.Find(file => file.IsEqualContext(item, currentContext));
                     if (exportedFile != null) prevSetting = exportedFile.SettingItem;
 
                     ExportStatusForPhase exportPhase = currentDomain.StartPhase(ExportPhase.ExportData);
@@ -242,10 +242,9 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
                     }
 
                     // Transform XML (by XSL Template)
-                    ExportPhase ExportPhase_Transformate = ExportPhase.Transform;
-                    exportPhase = currentDomain.StartPhase(ExportPhase_Transformate);
+                    exportPhase = currentDomain.StartPhase(ExportPhase.Transform);
 
-                    bool allowTransformOnlyChanged = CanSkipFeedExportPhase(prevDomain, ExportPhase_Transformate);
+                    bool allowTransformOnlyChanged = CanSkipFeedExportPhase(prevDomain, ExportPhase.Transform);
 
                     XslCompiledTransform xslTrans = new XslCompiledTransform();
                     XmlWriterSettings outSettings = new XmlWriterSettings();

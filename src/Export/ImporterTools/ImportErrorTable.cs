@@ -91,13 +91,13 @@ namespace Quaretix.InShop.DataExchange
         {
             string strErrorDescription = StaticFunctions.ExceptionsToString(e, true, true, false);
 
-            int toRes = 8;
+            int paramsCount = 8;
             if (_Core.ServerMode == false && _Core.UseClientIDForImportTables)
             {
-                toRes++;
+                paramsCount++;
             }
 
-            SqlParameter[] paramlist = new SqlParameter[toRes];
+            SqlParameter[] paramlist = new SqlParameter[paramsCount];
 
             paramlist[0] = new SqlParameter("@strExternalID", externalid);
             paramlist[1] = new SqlParameter("@intISObjectType", ISObjectType);
