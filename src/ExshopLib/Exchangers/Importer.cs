@@ -428,10 +428,10 @@ namespace Quaretix.InShop.DataExchange
       if (_UserData != null && _UserData.DataConnector != null)
         if (_UserData.DataConnector is IContinuousDataAccessProvider)
         {
-          IXmlInshopDocumentReader XmlReader = (_UserData.DataConnector as IContinuousDataAccessProvider).GetXmlReader();
-          if (XmlReader != null)
+          IXmlInshopDocumentReader xmlReader = (_UserData.DataConnector as IContinuousDataAccessProvider).GetXmlReader();
+          if (xmlReader != null)
           {
-            this._Data = new XmlDocumentHolder(XmlReader, _BusinessCore.ServerMode && _BusinessCore.UserSession.UserNest.TextID != "INSTALL");
+            this._Data = new XmlDocumentHolder(xmlReader, _BusinessCore.ServerMode && _BusinessCore.UserSession.UserNest.TextID != "INSTALL");
             (this._Data as XmlDocumentHolder).OnProgress += new ProgressEventHandler(XmlReader_OnProgress);
           }
         }
@@ -467,10 +467,10 @@ namespace Quaretix.InShop.DataExchange
       if (_UserData != null && _UserData.DataConnector != null)
         if (_UserData.DataConnector is IContinuousDataAccessProvider)
         {
-          IXmlInshopDocumentReader XmlReader = (_UserData.DataConnector as IContinuousDataAccessProvider).GetXmlReader();
-          if (XmlReader != null)
+          IXmlInshopDocumentReader xmlReader = (_UserData.DataConnector as IContinuousDataAccessProvider).GetXmlReader();
+          if (xmlReader != null)
           {
-            this._Data = new XmlDocumentHolder(XmlReader, _BusinessCore.ServerMode && _BusinessCore.UserSession.UserNest.TextID != "INSTALL");
+            this._Data = new XmlDocumentHolder(xmlReader, _BusinessCore.ServerMode && _BusinessCore.UserSession.UserNest.TextID != "INSTALL");
             (this._Data as XmlDocumentHolder).OnProgress += new ProgressEventHandler(XmlReader_OnProgress);
           }
         }
@@ -512,10 +512,10 @@ namespace Quaretix.InShop.DataExchange
       }
     }
 
-    private const int BULHAR_MAX_BORDER_CHANGEMODE = 1000;
+    private const int DEFAULT_CHANGE_READER_LIMIT_COUNT = 1000;
     private int GetChangeReaderLimitCount(UserData userData)
     {
-      int result = BULHAR_MAX_BORDER_CHANGEMODE;
+      int result = DEFAULT_CHANGE_READER_LIMIT_COUNT;
       if (userData != null && userData.ActionParams != null && userData.ActionParams.ContainsKey("ImportChangeLimitCount"))
         if (userData.ActionParams["ImportChangeLimitCount"] is int) result = (int)userData.ActionParams["ImportChangeLimitCount"];
       if (WebConfigurationManager.AppSettings != null)
@@ -782,13 +782,13 @@ namespace Quaretix.InShop.DataExchange
       XslCompiledTransform xslt = new XslCompiledTransform();
       xslt.Load(_XslTransformFile);
       MemoryStream ms = new MemoryStream();
-      XmlTextWriter XmlWriter = new XmlTextWriter(ms, null);
-      xslt.Transform(_Data, XmlWriter);
-      XmlWriter.Flush();
+      XmlTextWriter xmlWriter = new XmlTextWriter(ms, null);
+      xslt.Transform(_Data, xmlWriter);
+      xmlWriter.Flush();
       ms.Position = 0;
       _Data = new XmlDataDocument();
-      _Data.Load(XmlWriter.BaseStream);
-      XmlWriter.Close();
+      _Data.Load(xmlWriter.BaseStream);
+      xmlWriter.Close();
     }
 
     public string ActionName
@@ -956,11 +956,11 @@ namespace Quaretix.InShop.DataExchange
       int successAdded = 0;
       DateTime LastPositionUpdatedTime = DateTime.Now;
       List<BaseObjectDataInfo> deleteList = null;
-      List<ISObjectBase> deleteList2 = null;
+      List<ISObjectBase> deleteLaterList = null;
       if (isPaging)
       {
         deleteList = new List<BaseObjectDataInfo>();
-        deleteList2 = new List<ISObjectBase>();
+        deleteLaterList = new List<ISObjectBase>();
       }
       List<BaseBusinessObject> problematicobjects = new List<BaseBusinessObject>();
       string cntQuery = string.Empty;
@@ -1215,9 +1215,9 @@ namespace Quaretix.InShop.DataExchange
                           {
                             canDelete = false;
                             deleteLater = true;
-                            lock (deleteList2)
+                            lock (deleteLaterList)
                             {
-                              deleteList2.Add(o as ISObjectBase);
+                              deleteLaterList.Add(o as ISObjectBase);
                             }
                           }
                         if (canDelete)
@@ -1456,11 +1456,11 @@ namespace Quaretix.InShop.DataExchange
         }
         if (OnComparing != null) OnComparing(position, position, string.Empty, currentCounter, out Cancel);
       }
-      if (deleteList2 != null && deleteList2.Count > 0)
+      if (deleteLaterList != null && deleteLaterList.Count > 0)
       {
-        for (int i = 0; i < deleteList2.Count; i++)
+        for (int i = 0; i < deleteLaterList.Count; i++)
         {
-          ISObjectBase deleteObject = deleteList2[i];
+          ISObjectBase deleteObject = deleteLaterList[i];
           if (deleteObject != null)
           {
             try
@@ -1771,11 +1771,11 @@ namespace Quaretix.InShop.DataExchange
       int successAdded = 0;
       DateTime LastPositionUpdatedTime = DateTime.Now;
       List<BaseObjectDataInfo> deleteList = null;
-      List<ISObjectBase> deleteList2 = null;
+      List<ISObjectBase> deleteLaterList = null;
       if (isPaging)
       {
         deleteList = new List<BaseObjectDataInfo>();
-        deleteList2 = new List<ISObjectBase>();
+        deleteLaterList = new List<ISObjectBase>();
       }
       List<BaseBusinessObject> problematicobjects = new List<BaseBusinessObject>();
       string cntQuery = string.Empty;
@@ -2035,9 +2035,9 @@ namespace Quaretix.InShop.DataExchange
                             {
                               canDelete = false;
                               deleteLater = true;
-                              lock (deleteList2)
+                              lock (deleteLaterList)
                               {
-                                deleteList2.Add(o as ISObjectBase);
+                                deleteLaterList.Add(o as ISObjectBase);
                               }
                             }
                           if (canDelete)
@@ -2285,11 +2285,11 @@ namespace Quaretix.InShop.DataExchange
           if (OnComparing != null) OnComparing(position, position, string.Empty, currentCounter, out Cancel);
           if (OnComparingAsync != null) Cancel = await OnComparingAsync(position, position, string.Empty, currentCounter);
         }
-        if (deleteList2 != null && deleteList2.Count > 0)
+        if (deleteLaterList != null && deleteLaterList.Count > 0)
         {
-          for (int i = 0; i < deleteList2.Count; i++)
+          for (int i = 0; i < deleteLaterList.Count; i++)
           {
-            ISObjectBase deleteObject = deleteList2[i];
+            ISObjectBase deleteObject = deleteLaterList[i];
             if (deleteObject != null)
             {
               try
@@ -2655,8 +2655,7 @@ namespace Quaretix.InShop.DataExchange
         {
           if (currentIdentity != null)
           {
-            BaseObjectInfo boi = currentIdentity;
-            string xmlIDstoreroom = StaticFunctions.GetNodeValue(boi.Node, "STOREROOM/@UniqueID");
+            string xmlIDstoreroom = StaticFunctions.GetNodeValue(currentIdentity.Node, "STOREROOM/@UniqueID");
             bool appendStoreroom = false;
             if (!string.IsNullOrEmpty(xmlIDstoreroom))
             {
@@ -2664,8 +2663,8 @@ namespace Quaretix.InShop.DataExchange
               {
                 if (xmlIDstoreroom != mainStoreroom.UniqueID)
                 {
-                  ProductInStoreroomCollection pirC = product.getProductInStorerooms();
-                  if (!pirC.ContainsStoreroom(strIDmainStoreroom))
+                  ProductInStoreroomCollection productInStorerooms = product.getProductInStorerooms();
+                  if (!productInStorerooms.ContainsStoreroom(strIDmainStoreroom))
                     if (product.Storeroom.UniqueID == xmlIDstoreroom)
                       appendStoreroom = true;
                 }
@@ -2679,7 +2678,7 @@ namespace Quaretix.InShop.DataExchange
               result.IgnoredRecord = !appendStoreroom;
               if (!appendStoreroom)
               {
-                string strAmount = StaticFunctions.GetNodeValue(boi.Node, "AMOUNTINSTORE");
+                string strAmount = StaticFunctions.GetNodeValue(currentIdentity.Node, "AMOUNTINSTORE");
                 if (!string.IsNullOrEmpty(strAmount))
                 {
                   product.AmountInStore = (double)StaticFunctions.ConvertToSystemType(strAmount, typeof(double));
@@ -2875,8 +2874,7 @@ namespace Quaretix.InShop.DataExchange
       }
       else
       {
-        bool wasModified = editedBefore;
-        if (!wasModified)
+        if (!editedBefore)
         {
           if (action == EnumSaveState.ssInsert || getIsObjectEditedNow(o, importStart))
           {
