@@ -60,7 +60,7 @@ namespace Quaretix.InShop.DataExchange
                 if (node.NodeType == XmlNodeType.Comment) continue;
 
                 counter += 1;
-                string uid = (string)StaticFunctions.GetAttributeValue(node, "UniqueID", string.Empty);
+                string uid = StaticFunctions.GetAttributeValue(node, "UniqueID", string.Empty);
                 if (uid != string.Empty)
                 {
                     bInfo = new BaseXmlObjectInfo(document, index);
@@ -100,7 +100,7 @@ namespace Quaretix.InShop.DataExchange
                 if (node.NodeType == XmlNodeType.Comment) continue;
 
                 counter += 1;
-                string uid = (string)StaticFunctions.GetAttributeValue(node, "UniqueID", string.Empty);
+                string uid = StaticFunctions.GetAttributeValue(node, "UniqueID", string.Empty);
                 if (uid != string.Empty)
                 {
                     var bInfo = new BaseXmlObjectInfo(document, index)
@@ -143,7 +143,7 @@ namespace Quaretix.InShop.DataExchange
 
                 counter++;
 
-                string uid = (string)StaticFunctions.GetAttributeValue(node, "UniqueID", string.Empty);
+                string uid = StaticFunctions.GetAttributeValue(node, "UniqueID", string.Empty);
                 if (uid != string.Empty)
                 {
                     bInfo = new BaseObjectInfo();
