@@ -635,9 +635,15 @@ namespace Quaretix.InShop.BusinessLayer
             {
                 bool keepCollection = ProductInStoreroomsFromAllItemsDisabled;
                 ProductInStoreroomsFromAllItemsDisabled = true;
-                AddNewStoreroom(value).Amount = AmountInStore;
-                AmountInStore = ProductInStorerooms.GetSumAmount() ?? 0;
-                ProductInStoreroomsFromAllItemsDisabled = keepCollection;
+                try
+                {
+                    AddNewStoreroom(value).Amount = AmountInStore;
+                    AmountInStore = ProductInStorerooms.GetSumAmount() ?? 0;
+                }
+                finally
+                {
+                    ProductInStoreroomsFromAllItemsDisabled = keepCollection;
+                }
             }
         }
 
