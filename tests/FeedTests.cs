@@ -134,6 +134,8 @@ namespace Quaretix.InShop.DataExchange.Tests
             split.ResultRecordXPath = "/SHOP/ITEM";
             string leftover = Path.Combine(_shop.Dir, "split_3.xml");
             File.WriteAllText(leftover, "<SHOP/>");
+            File.WriteAllText(Path.Combine(_shop.Dir, "split_0.xml"), "<SHOP/>");
+            File.WriteAllText(Path.Combine(_shop.Dir, "split_1.xml"), "<SHOP/>");
             SettingItem index = Item("index");
 
             Export();
@@ -146,7 +148,8 @@ namespace Quaretix.InShop.DataExchange.Tests
 
         class Abort : IAbortableAction
         {
-            public bool IsAbortRequested() { return true; }
+            public int Allowed;
+            public bool IsAbortRequested() { return Allowed-- <= 0; }
         }
 
         [Fact]
@@ -154,6 +157,8 @@ namespace Quaretix.InShop.DataExchange.Tests
         {
             Item();
             Assert.Equal(EnumFinishState.ABORT, Export(new Abort()).Single().Result);
+            Export(new Abort { Allowed = 1 });
+            Assert.Equal(EnumFinishState.SUCCESS, Export().Single().FindDomainStatus("a.cz").FindPhase(ExportPhase.ExportData).Result);
 
             _settings.Items.Clear();
             Item().TransformTemplate = Path.Combine(_shop.Dir, "missing.xsl");

@@ -174,7 +174,7 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
                             currentDomain.DifExport = true;
                         }
 
-                        if (!BusinessCore.IsXmlExportCancelling() || (actionRegistration != null && actionRegistration.IsAbortRequested()))
+                        if (!BusinessCore.IsXmlExportCancelling() && !(actionRegistration != null && actionRegistration.IsAbortRequested()))
                         {
                           if (allowExportOnlyChanged)
                           {
@@ -334,6 +334,7 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
                                 xslTrans.Transform(xmlFileName_ExportData, args, WRT);
                             }
                         }
+                        else throw;
                     }
 
                     if (!allowTransformOnlyChanged) exportPhase.SetFinished();
@@ -389,7 +390,7 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
                             List<string> prevSplittedFiles = GetPrevSplittedFiles(FinalXmlOutputFile, domain);
                             List<string> outputFiles = SplitXmlFile(FinalXmlOutputFile, domain, item.LimitMaxSize, item.LimitMaxItemsCount, item.ResultRecordXPath);
 
-                            List<string> deleteRemainingFiles = prevSplittedFiles.SkipWhile(prevFile => outputFiles.IndexOf(prevFile) > -1).ToList();
+                            List<string> deleteRemainingFiles = prevSplittedFiles.Where(prevFile => outputFiles.IndexOf(prevFile) == -1).ToList();
                             filesToDelete.AddRange(deleteRemainingFiles);
 
                             if (fileLog != null) fileLog.Write(string.Format("XML Feed: {0} SPLITTED (domain: {1}, lang: {2}, currency: {3}), full file: {4} splitted to {5} files ", item.Name, domainNameForOutput, item.LangCode, item.CurrencyCode, FinalXmlOutputFile, outputFiles.Count));
