@@ -239,13 +239,22 @@ namespace Quaretix.InShop.DataExchange
             this.CreateXml(true, exchConfig.Bind, ISObjectTypeConfig, exchConfig);
 
             ChangeReader changes;
-            if (exchConfig.Bind)
-                changes = new ChangeReader(exchConfig, _BusinessCore, From, isot.PrimaryKey, pst);
-            else
-                changes = new ChangeReader(_BusinessCore, From, isot.PrimaryKey, pst);
+            try
+            {
+                if (exchConfig.Bind)
+                    changes = new ChangeReader(exchConfig, _BusinessCore, From, isot.PrimaryKey, pst);
+                else
+                    changes = new ChangeReader(_BusinessCore, From, isot.PrimaryKey, pst);
 
-			if(OnReadConfig != null)
-                OnReadConfig(new ExportConfigEventArgs(exchConfig));
+				if(OnReadConfig != null)
+                    OnReadConfig(new ExportConfigEventArgs(exchConfig));
+            }
+            catch
+            {
+                (_XmlBuilder as XmlBuilder)?.Dispose();
+                _XmlBuilder = null;
+                throw;
+            }
 			return this.ExportData(changes, exchConfig, exchConfig.RootItem.Property);
 		}
 
@@ -266,13 +275,22 @@ namespace Quaretix.InShop.DataExchange
 
 			SelectedReader selected;
 
-			if (exchConfig.Bind)
-				selected = new SelectedReader(exchConfig,_BusinessCore, uids, isot.PrimaryKey, pst);
-			else
-				selected = new SelectedReader(_BusinessCore, uids, isot.PrimaryKey, pst);
+			try
+			{
+				if (exchConfig.Bind)
+					selected = new SelectedReader(exchConfig,_BusinessCore, uids, isot.PrimaryKey, pst);
+				else
+					selected = new SelectedReader(_BusinessCore, uids, isot.PrimaryKey, pst);
 
-			if(OnReadConfig != null)
-				OnReadConfig(new ExportConfigEventArgs(exchConfig));
+				if(OnReadConfig != null)
+					OnReadConfig(new ExportConfigEventArgs(exchConfig));
+			}
+			catch
+			{
+				(_XmlBuilder as XmlBuilder)?.Dispose();
+				_XmlBuilder = null;
+				throw;
+			}
 			return this.ExportData(selected, exchConfig, exchConfig.RootItem.Property);
 		}
 
@@ -320,21 +338,30 @@ namespace Quaretix.InShop.DataExchange
                 exchConfig = new ExchConfig(this._ExportDocument, this._ActiveNode);
 			CreateXml(false, exchConfig.Bind, ISObjectTypeConfig, exchConfig);
 			AllItemsReader items;
-            if (special)
-            {
-                Type tp = Type.GetType(className);
-                if (tp == null)
-                    tp = Type.GetType(className + ", BussinesLayer");
-                items = new AllItemsReader(tp, _BusinessCore, pst);
+			try
+			{
+                if (special)
+                {
+                    Type tp = Type.GetType(className);
+                    if (tp == null)
+                        tp = Type.GetType(className + ", BussinesLayer");
+                    items = new AllItemsReader(tp, _BusinessCore, pst);
 
-            }
-            else if (exchConfig.Bind)
-				items = new AllItemsReader(isty.PrimaryKey, exchConfig, _BusinessCore, pst);
-			else
-				items = new AllItemsReader(isty.PrimaryKey, _BusinessCore, pst);
+                }
+                else if (exchConfig.Bind)
+					items = new AllItemsReader(isty.PrimaryKey, exchConfig, _BusinessCore, pst);
+				else
+					items = new AllItemsReader(isty.PrimaryKey, _BusinessCore, pst);
 
-			if(OnReadConfig != null)
-				OnReadConfig(new ExportConfigEventArgs(exchConfig));
+				if(OnReadConfig != null)
+					OnReadConfig(new ExportConfigEventArgs(exchConfig));
+			}
+			catch
+			{
+				(_XmlBuilder as XmlBuilder)?.Dispose();
+				_XmlBuilder = null;
+				throw;
+			}
 			return this.ExportData(items, exchConfig, exchConfig.RootItem.Property);
 		}
 
@@ -462,6 +489,7 @@ from ISObject
                 String catNum = string.Empty;
 				for(int i = 0; i < dataReader.Count; i++)
 				{
+                    uid = catNum = string.Empty;
                     try
                     {
                         BaseBusinessObject busObject = dataReader.GetObject(i);

@@ -116,6 +116,15 @@ namespace Quaretix.InShop.DataExchange.Tests
 
             Assert.Equal(EnumFinishState.CANCELLED, exporter.ExportAll("MANUFACTURER"));
             Assert.Equal(2, initCount);
+
+            bool refuse = true;
+            exporter = Exporter();
+            exporter.OnReadConfig += args => { if (refuse) throw new InvalidOperationException(); };
+            Assert.Throws<InvalidOperationException>(() => exporter.ExportAll("MANUFACTURER"));
+            refuse = false;
+            exporter.OutputFile = Path.Combine(_shop.Dir, "next.xml");
+            exporter.ExportAll("MANUFACTURER");
+            Assert.Equal("all: M1 M2", Records(exporter));
         }
 
         [Fact]
