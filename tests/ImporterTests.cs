@@ -299,6 +299,7 @@ namespace Quaretix.InShop.DataExchange.Tests
                 Assert.Equal(new[] { sync.RecordCounts.AddedCount, sync.RecordCounts.EditedCount, sync.RecordCounts.DeletedCount },
                     new[] { async.RecordCounts.AddedCount, async.RecordCounts.EditedCount, async.RecordCounts.DeletedCount });
                 Assert.Equal(new ImportErrorTable(_shop.Core, "IMP").ReadErrors().Rows.Count, new ImportErrorTable(other.Core, "IMP").ReadErrors().Rows.Count);
+                Assert.Contains("ExternalID: M2", async.LastError);
                 Assert.Equal(new[] { "Comparing M1", "Comparing M9", "Comparing ", "FinishAction WITHERRORS" }, asyncEvents);
             }
             finally

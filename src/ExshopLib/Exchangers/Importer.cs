@@ -1619,9 +1619,9 @@ namespace Quaretix.InShop.DataExchange
         }
         _BusinessCore.FinishTracer();
         _BusinessCore.FlushTracer();
-        if (info != null && info.Node != null && info.Node.ParentNode != null)
+        if (_info != null && _info.Node != null && _info.Node.ParentNode != null)
         {
-          info.releaseNode();
+          _info.releaseNode();
         }
       }
       if (OnAdding != null)
@@ -1790,9 +1790,9 @@ namespace Quaretix.InShop.DataExchange
       if (isProductImport) mainStoreroom = this._BusinessCore.GetMainStoreroom();
       if (mainStoreroom != null) IDMainStoreroom = mainStoreroom.IDStoreroom;
       BusinessCore writeChangeCore = _BusinessCore.Clone();
+      System.Threading.Tasks.Task writeChangeTask = System.Threading.Tasks.Task.CompletedTask;
       try
       {
-        System.Threading.Tasks.Task writeChangeTask = System.Threading.Tasks.Task.CompletedTask;
         CircularProductsUpdateResolver duplicateProductsResolver = null;
         for (int i = 0; i < dataReaderCount; i++)
         {
@@ -2487,9 +2487,9 @@ namespace Quaretix.InShop.DataExchange
           }
           _BusinessCore.FinishTracer();
           _BusinessCore.FlushTracer();
-          if (info != null && !info.IsNodeReleased)
+          if (_info != null && !_info.IsNodeReleased)
           {
-            info.releaseNode();
+            _info.releaseNode();
           }
         }
         if (OnAdding != null)
@@ -2595,6 +2595,7 @@ namespace Quaretix.InShop.DataExchange
       }
       finally
       {
+      	await System.Threading.Tasks.Task.WhenAny(new[]{writeChangeTask});
       	writeChangeCore.DBEngineMod.Dispose();
       }
       if (OnFinishAdd != null) OnFinishAdd(successAdded);
@@ -3008,6 +3009,7 @@ namespace Quaretix.InShop.DataExchange
     private async Task WriteImportErrorAsync(Exception e, string externalid, string Action, string ProtocolIdentity)
     {
       string ErrorDescription = StaticFunctions.ExceptionsToString(e, true, true, true);
+      _LastError = "ExternalID: " + externalid + ", ProtocolIdentity: " + ProtocolIdentity + ", Action: " + Action + ", Error: " + ErrorDescription;
       int paramsCount = 8;
       if (_BusinessCore.UseClientIDForImportTables && !_BusinessCore.ServerMode) paramsCount++;
       SqlParameter[] myParams = new SqlParameter[paramsCount];
