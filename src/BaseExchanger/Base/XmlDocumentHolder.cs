@@ -208,7 +208,7 @@ namespace Quaretix.InShop.DataExchange
                     position.Source = source;                    
                     
                     prevPosition = position.FinishIndex;
-                    _lastBatchIndex = i;
+                    _lastBatchIndex = index + i;
                 }
             }
             return result;
@@ -246,7 +246,7 @@ namespace Quaretix.InShop.DataExchange
 					position.Source = source;
 
 					prevPosition = position.FinishIndex;
-					_lastBatchIndex = i;
+					_lastBatchIndex = index + i;
 			
 				}
 			}

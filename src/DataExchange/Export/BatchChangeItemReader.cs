@@ -100,7 +100,7 @@ namespace Quaretix.InShop.DataExchange {
 				indexByUIDTable.Add(uid, i);
 				len += uid.Length + 3;
 
-        if (len > MAX_IDS_LENGTH) {
+        if (len > MAX_IDS_LENGTH || uidsInBatch.Count == MAX_IDS_COUNT) {
           _LastIndex = i;
           break;
         }
