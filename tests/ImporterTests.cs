@@ -1,7 +1,9 @@
 using System;
 using System.Data;
+using System.IO;
 using System.Threading.Tasks;
 using Quaretix.InShop.BusinessLayer;
+using Quaretix.InShop.BusinessLayer.DataExchangeConfig;
 using Quaretix.InShop.DataTransfer;
 using Xunit;
 
@@ -323,6 +325,16 @@ namespace Quaretix.InShop.DataExchange.Tests
             _shop.Importer(file, "Manufacturers").Import("CZMANUFACTURER");
 
             Assert.Equal("CZ", _shop.Find("Manufacturer", "M1").GetPropertyText("COUNTRY"));
+
+            string config = Path.Combine(_shop.Dir, "BusinessConfig.xml");
+            File.WriteAllText(config, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config", "BusinessConfig.xml")).Replace("Operator=\"Equal\"", "Operator=\"Equals\""));
+            Importer importer = new Importer(new BusinessCore(_shop.Db.OpenConnection(), new CoreConfig(config)), null)
+            {
+                DataFile = _shop.File("Mode=\"changes\"", "<MANUFACTURER UniqueID=\"M2\"><NAME>Two</NAME></MANUFACTURER>"), ActionName = "IMPORT",
+                ExchConfig = new ExchConfig(Shop.ExchangeConfigFile, "Manufacturers")
+            };
+            importer.Import("CZMANUFACTURER");
+            Assert.Equal("CZ", _shop.Find("Manufacturer", "M2").GetPropertyText("COUNTRY"));
         }
     }
 }

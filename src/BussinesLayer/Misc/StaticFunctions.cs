@@ -41,6 +41,10 @@ namespace Quaretix.InShop.Misc.General
             {
                 return defaultValue;
             }
+            catch (ArgumentException)
+            {
+                return defaultValue;
+            }
         }
 
         /// <summary>
