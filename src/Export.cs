@@ -213,6 +213,15 @@ namespace Quaretix.InShop.DataExchange
 			_XmlBuilder.StartWriteWithMode(isChange, isBind, AppliedFilter, ISObjectTypeConfig, config);
 		}
 		
+		/// <summary>
+		/// Drops the output of an export that failed before its data were written (closing the file of its own builder).
+		/// </summary>
+		private void DropXml()
+		{
+			(_XmlBuilder as XmlBuilder)?.Dispose();
+			_XmlBuilder = null;
+		}
+
 		public EnumFinishState ExportChanges(DateTime From, string ISObjectTypeConfig)
         {
             return ExportChanges(From, ISObjectTypeConfig, false);
@@ -251,8 +260,7 @@ namespace Quaretix.InShop.DataExchange
             }
             catch
             {
-                (_XmlBuilder as XmlBuilder)?.Dispose();
-                _XmlBuilder = null;
+                DropXml();
                 throw;
             }
 			return this.ExportData(changes, exchConfig, exchConfig.RootItem.Property);
@@ -287,8 +295,7 @@ namespace Quaretix.InShop.DataExchange
 			}
 			catch
 			{
-				(_XmlBuilder as XmlBuilder)?.Dispose();
-				_XmlBuilder = null;
+				DropXml();
 				throw;
 			}
 			return this.ExportData(selected, exchConfig, exchConfig.RootItem.Property);
@@ -358,8 +365,7 @@ namespace Quaretix.InShop.DataExchange
 			}
 			catch
 			{
-				(_XmlBuilder as XmlBuilder)?.Dispose();
-				_XmlBuilder = null;
+				DropXml();
 				throw;
 			}
 			return this.ExportData(items, exchConfig, exchConfig.RootItem.Property);
